@@ -1,0 +1,13 @@
+using ZalroRia.Registry;
+
+namespace ZalroRia.Utils;
+
+public enum WindowsTheme { Light, Dark }
+
+public interface IWindowsThemeReader
+{
+    /// <summary>
+    /// Read AppsUseLightTheme; null if key missing or on read error.
+    /// </summary>
+    WindowsTheme? TryGetAppsTheme();
+}
