@@ -325,7 +325,7 @@ namespace ZalroRia
             try
             {
                 var telemetryRecord = _telemetryService.CreateTelemetryRecord(category, label, exception: ex);
-                _telemetryService.SendEventOrException(telemetryRecord, isCommonLog: true);
+                _telemetryService.SendEventOrException(telemetryRecord, flush: true);
             }
             catch (Exception telEx)
             {

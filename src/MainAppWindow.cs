@@ -140,12 +140,12 @@ public partial class MainAppWindow : Window
 
     private void SupportButton_Click(object sender, RoutedEventArgs e)
     {
-        MainAppFrame.Content = _serviceProvider.GetRequiredService<SupportPage>();
+        MainAppFrame.Content = _serviceProvider.GetRequiredService<Pages.SupportPage>();
     }
 
     private void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
-        MainAppFrame.Content = _serviceProvider.GetRequiredService<SettingsPage>();
+        MainAppFrame.Content = _serviceProvider.GetRequiredService<Pages.SettingsPage>();
     }
 
     private void AboutButton_Click(object sender, RoutedEventArgs e)

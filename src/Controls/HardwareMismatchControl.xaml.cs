@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using ZalroRia.Utils;
 using ZalroRia.Configuration;
 using ZalroRia.DataModels;
-using ZalroRia.UserInterface;
 
 namespace ZalroRia.Controls
 {

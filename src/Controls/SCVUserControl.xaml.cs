@@ -433,16 +433,13 @@ namespace ZalroRia.Controls
 
                 Log.Info($"Starting SCV rescan with version {scvConfig.Version}");
 
-                // A file that is not digitally signed may pass without an expected hash, because
-                // allowMissingHash is the inverse of IsDigitallySigned. Signature and hash checks
-                // are always requested.
+                // The size and hash are always checked; the signature check is skipped for a file
+                // that is not digitally signed.
                 bool integrityOk = await _fileIntegrity.ValidateFileIntegrity(
                     scvExePath,
                     scvConfig.ExpectedFileSize,
                     scvConfig.ExpectedSha512Hash,
-                    verifySignature: true,
-                    verifyHash: true,
-                    allowMissingHash: !scvConfig.IsDigitallySigned
+                    skipCertificateValidation: !scvConfig.IsDigitallySigned
                 );
 
                 // The integrity failure leaves rescanException null. Telemetry then records a

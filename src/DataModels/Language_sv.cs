@@ -1,4 +1,3 @@
-using ZalroRia.Plugins.SwitchPlugin.Enums;
 
 namespace ZalroRia.DataModels;
 

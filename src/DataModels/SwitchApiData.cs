@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using ZalroRia.Plugins.SwitchPlugin.Enums;
 
 /// <summary>
 /// Release record for one switch firmware version. Each property is bound to its lower-case JSON

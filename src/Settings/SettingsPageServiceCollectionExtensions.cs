@@ -22,7 +22,7 @@ public static class SettingsPageServiceCollectionExtensions
 		services.AddTransient<ISettingsPageActions>(provider => new SettingsPageActions(provider.GetRequiredService<ITelemetryService>(), () => provider.GetRequiredService<AutoUpdateViewModel>(), provider.GetService<ISwitchLogoutService>()));
 		services.AddTransient<IWizardRestartConfirmation, WpfWizardRestartConfirmation>();
 		services.AddTransient<SettingsPageViewModel>();
-		services.AddTransient<SettingsPage>();
+		services.AddTransient<Pages.SettingsPage>();
 		return services;
 	}
 }

@@ -10,7 +10,9 @@ namespace ZalroRia.Support
   {
     None,
     Authenticating,
-    ResolvingName
+    ResolvingName,
+    Generating,
+    GeneratingWithSwitchLogs
   }
 
   public interface ISystemReportService

@@ -20,7 +20,7 @@ namespace ZalroRia.Support
         public static IServiceCollection AddSupportPage(this IServiceCollection services)
         {
             // The page is constructed through DI so every dependency on it stays explicit and the page itself holds no service locator reference
-            services.AddTransient<SupportPage>();
+            services.AddTransient<Pages.SupportPage>();
             services.AddTransient<SupportPageViewModel>();
 
             // View models are transient, so the per-session reporting state belongs in a singleton

@@ -23,14 +23,14 @@ namespace ZalroRia.SwitchUtils
 
         public async Task<TResponse> ExecuteCommandAsync<TResponse>(
             IApiCommand<TResponse> command,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
         {
             return (await ExecuteCommandWithDetailsAsync(command, cancellationToken)).Value;
         }
 
         public async Task<ApiCommandExecutionResult<TResponse>> ExecuteCommandWithDetailsAsync<TResponse>(
             IApiCommand<TResponse> command,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
         {
             ArgumentNullException.ThrowIfNull(command);
 

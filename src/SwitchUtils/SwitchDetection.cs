@@ -173,7 +173,7 @@ public class SwitchDetection
                 retries: 2,
                 retryDelayMilliseconds: 2000,
                 cancellationToken: ct,
-                networkInterfaces: new[] { targetInterface }).ConfigureAwait(false);
+                netInterfacesToSendRequestOn: new[] { targetInterface }).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {

@@ -1,6 +1,5 @@
 using System.Net;
 using ZalroRia.DataModels;
-using ZalroRia.Lifecycle;
 using ZalroRia.SwitchUtils.Interfaces;
 using ZalroRia.Telemetry;
 using ZalroRia.Utils;
@@ -665,7 +664,7 @@ public class SwitchMonitor : IDisposable
                 { TelemetryProperty.CandidateCount, candidateCount.ToString() },
                 { TelemetryProperty.UsedMacFiltering, usedMacFiltering.ToString() }
             });
-        _telemetry.SetTelemetryRecord(record, shouldImmediatelySendData: false);
+        _telemetry.SetTelemetryRecord(record, limitBypass: false);
     }
 
     internal void RecordDetectionTimeoutTelemetry()
@@ -676,7 +675,7 @@ public class SwitchMonitor : IDisposable
             new TelemetryProperties {
                 { TelemetryProperty.SwitchDetectionTimeout, "Max SwitchDetection attempts" }
             });
-        _telemetry.SetTelemetryRecord(record, shouldImmediatelySendData: false);
+        _telemetry.SetTelemetryRecord(record, limitBypass: false);
     }
 
     internal void NotifyStateChangeIfNeeded((bool IsOnline, bool IsRebooting, bool IsAuthenticated, string? Protocol, bool IsSubnetMismatch) previousState)
@@ -842,7 +841,7 @@ public class SwitchMonitor : IDisposable
                     { TelemetryProperty.SubnetMask, mask.ToString() },
                     { TelemetryProperty.FallbackBehavior, source.ToString() },
                 });
-            _telemetry.SetTelemetryRecord(record, shouldImmediatelySendData: false);
+            _telemetry.SetTelemetryRecord(record, limitBypass: false);
 
             SetSubnetMismatch(localIp, mask, candidateIp);
             IsOnline = false;

@@ -13,7 +13,7 @@ namespace ZalroRia.Telemetry
             TelemetryProperties properties = null,
             Exception exception = null);
 
-        void SetTelemetryRecord(TelemetryRecord record, bool limitBypass);
+        void SetTelemetryRecord(TelemetryRecord record, bool limitBypass = false);
 
         /// <summary>
         /// flush sends right away instead of waiting for the next batch.

@@ -128,7 +128,7 @@ public class TelemetryProcessing : ITelemetryProcessing
             _cts?.Cancel();
 
             Log.Debug("Processing buffered records before shutting down...");
-            await _recordManager.ProcessBufferedRecordsAsync(_cts.Token, flushResidualData: true);
+            await _recordManager.ProcessBufferedRecordsAsync(_cts.Token, force: true);
 
             Log.Debug("Flushing telemetry before shutting down...");
             await _transmissionService.FlushTelemetryBeforeClosingAsync(CancellationToken.None);

@@ -1,4 +1,3 @@
-using ZalroRia.Telemetry.Service.Interfaces;
 using ZalroRia.Utils;
 
 namespace ZalroRia.Telemetry;

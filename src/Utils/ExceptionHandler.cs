@@ -163,10 +163,10 @@ public class ExceptionHandler
         // intentionally nothing to report and no safe automatic recovery beyond the warning above.
         try
         {
-            // Passes showProcess and showCrash as false so this reports as recovered, not as a
+            // Passes includeStackTrace and limitBypass as false so this reports as recovered, not as a
             // crash.
             if (_telemetryService.IsTelemetryAllowed())
-                _telemetryService.SetCatchExceptionTelemetry(TelemetryCategory.App, error.Tag, exception, error.Reason, showProcess: false, showCrash: false);
+                _telemetryService.SetCatchExceptionTelemetry(TelemetryCategory.App, error.Tag, exception, error.Reason, includeStackTrace: false, limitBypass: false);
         }
         catch (Exception telemetryEx)
         {

@@ -13,7 +13,7 @@ public interface IFileIntegrityService
     /// <param name="expectedSha512">Base64-encoded SHA-512 hash.</param>
     /// <param name="skipTimeValidityCheck">Skip certificate validity-period checks.</param>
     /// <param name="neverBeenOnlineOverride">Skip network-dependent cert checks (use when aware of first launch).</param>
-    /// <param name="skipCertificateValidation">When true, bypasses the expected hash mismatch check.</param>
+    /// <param name="skipCertificateValidation">When true, skips the digital signature check.</param>
     /// <returns>True if file passes all mandatory validations.</returns>
-    Task<bool> ValidateFileIntegrity(string filePath, long? expectedLength, string expectedSha512, bool skipTimeValidityCheck, bool neverBeenOnlineOverride = false, bool skipCertificateValidation = false);
+    Task<bool> ValidateFileIntegrity(string filePath, long? expectedLength, string expectedSha512, bool skipTimeValidityCheck = false, bool neverBeenOnlineOverride = false, bool skipCertificateValidation = false);
 }

@@ -1,4 +1,3 @@
-using ZalroRia.Registry;
 
 namespace ZalroRia.Utils;
 

@@ -321,7 +321,11 @@ namespace ZalroRia.Utils
             NotFound,
             Down,
             NoIPv4,
-            Ready
+            Ready,
+            /// <summary>The adapter under the internal name is not the model's switch card.</summary>
+            CardMismatch,
+            /// <summary>The adapter's card could not be identified.</summary>
+            CardUnreadable
         }
 
         public enum SubnetContextSource

@@ -1,7 +1,7 @@
 using System;
 using System.Security;
 using System.Windows;
-using ZalroRia.Configuration.AppInfo;
+using static ZalroRia.Configuration.AppInfo;
 using ZalroRia.Controls;
 using Microsoft.Win32;
 
@@ -56,7 +56,7 @@ public class RegistryUtils
     /// Only a null or empty path falls back to BaseCurrentUserPath. A whitespace-only path is
     /// opened as given, whereas the writers also replace whitespace.
     /// </summary>
-    public static string GetCurrentUserString(string keyName, string defaultValue, string? registryPath = null)
+    public static string? GetCurrentUserString(string keyName, string? defaultValue = null, string? registryPath = null)
     {
         string path = string.IsNullOrEmpty(registryPath)
             ? BaseCurrentUserPath
@@ -83,7 +83,7 @@ public class RegistryUtils
     /// <summary>
     /// Only a null path falls back here; an empty string is passed to OpenSubKey as is.
     /// </summary>
-    public static int GetCurrentUserInteger(string keyName, int defaultValue, string? registryPath = null)
+    public static int GetCurrentUserInteger(string keyName, int defaultValue = 0, string? registryPath = null)
     {
         try
         {
@@ -111,7 +111,7 @@ public class RegistryUtils
     /// Always reads under BaseCurrentUserPath, and any nonzero DWORD is true. Failures show a
     /// message and return the default.
     /// </summary>
-    public static bool GetCurrentUserDword(string keyName, bool defaultValue)
+    public static bool GetCurrentUserDword(string keyName, bool defaultValue = false)
     {
         try
         {

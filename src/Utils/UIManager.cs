@@ -22,11 +22,11 @@ namespace ZalroRia.Utils
             }
         }
         public static MessageBoxResult MessageBox(string message, string caption = "", MessageBoxButton buttons = MessageBoxButton.OK,
-                                            MessageBoxIcon iconType = MessageBoxIcon.Collapsed, bool isYesButtonDefault = false, bool isOkButtonDefault = false, bool isTopmost = false)
+                                            MessageBoxIcon icon = MessageBoxIcon.Collapsed, bool isYesButtonDefault = false, bool isOkButtonDefault = false, bool isTopmost = false)
         {
             try
             {
-                return MessageBoxInternal(message, caption, buttons, iconType, isYesButtonDefault, isOkButtonDefault, isTopmost);
+                return MessageBoxInternal(message, caption, buttons, icon, isYesButtonDefault, isOkButtonDefault, isTopmost);
             }
             catch (Exception ex)
             {

@@ -1,3 +1,4 @@
+using ZalroRia.Configuration;
 using ZalroRia.Controls;
 using ZalroRia.DataModels;
 using ZalroRia.Telemetry;
@@ -48,6 +49,14 @@ namespace ZalroRia.Wizard
         public event TaskResultsReceivedHandler TaskResultsReceived;
 
         public WizardData WizardData => _wizardData;
+
+        public WizardFinisher(ITelemetryService telemetryService, IPipeAuthenticationService authService)
+        {
+            _telemetryService = telemetryService;
+            _authService = authService ?? throw new ArgumentNullException(nameof(authService));
+            translation = AppInfo.Translation;
+            _tasks = new List<IWizardTask>();
+        }
 
         public void Initialize(WizardData wizardData)
         {
@@ -321,7 +330,7 @@ namespace ZalroRia.Wizard
                     [TelemetryProperty.PipeElapsedTime] = elapsed.TotalSeconds.ToString("F1")
                 });
 
-            _telemetryService.SendEventOrException(telemetryRecord, sendImmediate: false, sendImmediateAsNonTelemetryEvent: false);
+            _telemetryService.SendEventOrException(telemetryRecord, flush: false, limitBypass: false);
         }
 
         private void SendPipeErrorTelemetry(string label, string errorType, TimeSpan elapsed, Exception ex)
@@ -343,7 +352,7 @@ namespace ZalroRia.Wizard
                 },
                 exception: ex);
 
-            _telemetryService.SendEventOrException(telemetryRecord, sendImmediate: false, sendImmediateAsNonTelemetryEvent: false);
+            _telemetryService.SendEventOrException(telemetryRecord, flush: false, limitBypass: false);
         }
 
         private void MarkElevatedTasksFailed()

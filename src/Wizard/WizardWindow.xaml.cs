@@ -14,6 +14,7 @@ using ZalroRia.Telemetry;
 using ZalroRia.Utils;
 using ZalroRia.Wizard.Interfaces;
 using ZalroRia.Wizard.Pages;
+using System.Windows.Navigation;
 using static ZalroRia.Controls.CustomMessageBoxWindow;
 
 namespace ZalroRia.Wizard
@@ -423,7 +424,7 @@ namespace ZalroRia.Wizard
                 TelemetryRecord record = _telemetryService.CreateTelemetryRecord(TelemetryCategory.Wizard, "WizardCanceled");
                 // This event is not flushed, unlike the completion event, which is sent with flush
                 // true.
-                _telemetryService.SendEventOrException(record, flush: false, includeUserInfo: false);
+                _telemetryService.SendEventOrException(record, flush: false, limitBypass: false);
 
                 Hide();
                 await Task.Delay(50);
@@ -580,7 +581,7 @@ namespace ZalroRia.Wizard
 
             // Send telemetry
             TelemetryRecord record = _telemetryService.CreateTelemetryRecord(TelemetryCategory.Wizard, "WizardFinished", properties);
-            _telemetryService.SendEventOrException(record, flush, includeUserInfo: false);
+            _telemetryService.SendEventOrException(record, flush, limitBypass: false);
         }
 
         /// <summary>

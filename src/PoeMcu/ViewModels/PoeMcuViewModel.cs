@@ -165,7 +165,7 @@ public sealed class PoeMcuViewModel : ObservableObject, IDisposable
     /// The “requested power by the ports” metric is hidden in the auto-control policy.
     /// </summary>
     public bool IsRequestedPowerAvailable =>
-        _selectedPolicy is null || _selectedPolicy.Policy != PoePowerPolicy.AutoControl;
+        _selectedPolicy is null || _selectedPolicy.Policy != PoePowerPolicy.ActualConsumption;
 
     // The port column shows the requested value only where the metric is available.
     public string RequestedValueText => IsRequestedPowerAvailable ? TotalRequestedPowerText : "N/A";

@@ -17,7 +17,7 @@ namespace ZalroRia.PoeMcu.ViewModels
             var translation = AppInfo.Translation?.SwitchDashBoard;
             return new[]
             {
-                new PowerPolicyOption(PoePowerPolicy.Actual, translation?.Actual ?? "Actual consumption"),
+                new PowerPolicyOption(PoePowerPolicy.ActualConsumption, translation?.Actual ?? "Actual consumption"),
                 new PowerPolicyOption(PoePowerPolicy.DetectedClass, translation?.DetectedPoeClass ?? "PoE class"),
                 new PowerPolicyOption(PoePowerPolicy.RegisterBudget, translation?.McuRegisterBudget ?? "Manual"),
             };

@@ -16,6 +16,7 @@ namespace ZalroRia.SwitchUtils.Interfaces
   {
     Selected,
     ContinueSearching,
-    Cancelled
+    Cancelled,
+    NoSelectionMade
   }
 }

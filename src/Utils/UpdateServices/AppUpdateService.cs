@@ -110,7 +110,7 @@ namespace ZalroRia.Utils.UpdateServices
                 props.Add(TelemetryProperty.ApiErrorBody, TelemetrySanitizer.Sanitize(failure.Body));
             var record = _telemetryService.CreateTelemetryRecord(TelemetryCategory.AutoUpdateUserControl, "ArtApiUnavailable", props);
             // The record is only stored here, not sent right away.
-            _telemetryService.SetTelemetryRecord(record, sendRecord: false);
+            _telemetryService.SetTelemetryRecord(record, limitBypass: false);
         }
 
         public async Task PrepareForInstallAsync()

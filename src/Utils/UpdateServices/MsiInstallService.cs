@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Diagnostics;
 
 namespace ZalroRia.Utils.UpdateServices;

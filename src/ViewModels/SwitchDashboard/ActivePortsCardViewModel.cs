@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using ZalroRia.DataModels;
-using ZalroRia.DataModels.Response;
 using System.Collections.Generic;
 using ZalroRia.Telemetry;
 

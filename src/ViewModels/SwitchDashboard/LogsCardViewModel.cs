@@ -1,6 +1,5 @@
 using ZalroRia.Configuration;
 using ZalroRia.Controls;
-using ZalroRia.Helpers;
 using ZalroRia.SwitchUtils;
 using ZalroRia.SwitchUtils.ApiCommands;
 using ZalroRia.Telemetry;

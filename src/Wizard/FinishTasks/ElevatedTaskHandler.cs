@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using ZalroRia.DataModels;
 using ZalroRia.PipeHandling.Security;
@@ -56,7 +57,7 @@ namespace ZalroRia.Wizard.FinishTasks
                 {
                     // The token and task list are sent to the pipe service tied to the parent
                     // process id; the client is disposed once the tasks are done.
-                    await pipeClientService.ExecuteTasksAsync(taskArgs.AuthToken, requestedTasks);
+                    await pipeClientService.ExecuteTasksAsync(taskArgs.AuthToken, requestedTasks, CancellationToken.None);
                 }
             }
             catch (System.Exception ex)

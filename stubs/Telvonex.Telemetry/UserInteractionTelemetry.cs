@@ -1,0 +1,18 @@
+// Stand-in for the UI interaction telemetry of the maker's UI library (Telvonex.UI.Telemetry):
+// the static event the app subscribes to and its arguments.
+namespace Telvonex.UI.Telemetry
+{
+    public static class UserInteractionTelemetry
+    {
+        public static event EventHandler<UserInteractionEventArgs>? InteractionTriggered;
+    }
+
+    public class UserInteractionEventArgs : EventArgs
+    {
+        public string TelemetryName { get; init; } = "";
+        public string TelemetrySource { get; init; } = "";
+        public string TelemetryType { get; init; } = "";
+        public string ActionType { get; init; } = "";
+        public string? ExtraValue { get; init; }
+    }
+}
