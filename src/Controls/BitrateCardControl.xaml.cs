@@ -43,7 +43,7 @@ namespace ZalroRia.Controls
             catch
             {
                 // Behind-the-scenes logging policy: do not surface MessageBox for hardware interactions
-                Log.Warn("BitrateCardControl", "Failed to start polling for bitrate data.");
+                Log.Warn("Failed to start polling for bitrate data.");
             }
         }
 

@@ -67,7 +67,7 @@ namespace ZalroRia.SwitchUtils
                 {
                     if (!_tokenManager.ClearPersistedTokenIfCurrent(sentToken, out _))
                     {
-                        Log.Warn(nameof(SwitchAuthenticationChecker), "Credential Manager could not remove the rejected switch token.");
+                        Log.Warn("Credential Manager could not remove the rejected switch token.");
                     }
                     return false;
                 }

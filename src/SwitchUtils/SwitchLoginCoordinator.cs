@@ -67,7 +67,7 @@ public sealed class SwitchLoginCoordinator : IDisposable
         }
         catch (Exception ex)
         {
-            Log.Warn(_logCategory, $"Error during login: {ex.Message}");
+            Log.Warn($"{_logCategory}: Error during login: {ex.Message}");
             _activeLoginControl = null;
             return false;
         }

@@ -63,7 +63,7 @@ public sealed class SwitchLogoutService : ISwitchLogoutService
         var cleared = _tokens.ClearPersistedToken();
         if (!cleared)
         {
-            Log.Warn(nameof(SwitchLogoutService), "Credential Manager deletion failed; token may remain after logout.");
+            Log.Warn("Credential Manager deletion failed; token may remain after logout.");
         }
 
         // The local state is reset even when credential deletion fails. The return value only

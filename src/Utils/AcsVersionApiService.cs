@@ -19,7 +19,7 @@ namespace ZalroRia.Utils
         /// </summary>
         public async Task<AcsVersionInfo> GetLatestPublishedVersionInfoAsync()
         {
-            if (!NetworkUtils.CheckForConnection("recorder-vendor.example"))
+            if (!await NetworkUtils.CheckForConnectionWithPingAsync("recorder-vendor.example"))
             {
                 return null;
             }

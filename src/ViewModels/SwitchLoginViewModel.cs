@@ -338,12 +338,12 @@ namespace ZalroRia.ViewModels
                         // login still counts as successful and the popup still closes.
                         if (!_tokenManager.PersistToken())
                         {
-                            Log.Warn("SwitchLoginViewModel", "Credential Manager could not save the remembered switch token.", 202, nameof(PerformLoginAsync));
+                            Log.Warn("Credential Manager could not save the remembered switch token.");
                         }
                     }
                     else if (!_tokenManager.RemovePersistedTokenOnly())
                     {
-                        Log.Warn("SwitchLoginViewModel", "Credential Manager could not remove the remembered switch token.", 206, nameof(PerformLoginAsync));
+                        Log.Warn("Credential Manager could not remove the remembered switch token.");
                     }
 
                     _telemetry.SendEventOrException(

@@ -52,7 +52,7 @@ public class MsiInstallService : IMsiInstallService
             process = Process.Start(startInfo);
             if (process == null)
             {
-                Log.Warn(nameof(MsiInstallService), $"msiexec did not start for '{installerPath}'.");
+                Log.Warn($"msiexec did not start for '{installerPath}'.");
                 return (false, -1);
             }
 
@@ -82,7 +82,7 @@ public class MsiInstallService : IMsiInstallService
         }
         catch (Exception ex)
         {
-            Log.Warn(nameof(MsiInstallService), $"Unexpected error launching msiexec for '{installerPath}': {ex.Message}");
+            Log.Warn($"Unexpected error launching msiexec for '{installerPath}': {ex.Message}");
             return (false, -1);
         }
         finally
@@ -119,7 +119,7 @@ public class MsiInstallService : IMsiInstallService
             process = Process.Start(startInfo);
             if (process == null)
             {
-                Log.Warn(nameof(MsiInstallService), $"msiexec administrative install did not start for '{installerPath}'.");
+                Log.Warn($"msiexec administrative install did not start for '{installerPath}'.");
                 return (false, -1);
             }
 
@@ -134,7 +134,7 @@ public class MsiInstallService : IMsiInstallService
         }
         catch (Exception ex)
         {
-            Log.Warn(nameof(MsiInstallService), $"Unexpected error launching msiexec administrative install for '{installerPath}': {ex.Message}");
+            Log.Warn($"Unexpected error launching msiexec administrative install for '{installerPath}': {ex.Message}");
             return (false, -1);
         }
         finally
@@ -156,7 +156,7 @@ public class MsiInstallService : IMsiInstallService
         }
         catch (Exception ex)
         {
-            Log.Warn(nameof(MsiInstallService), $"Failed to kill msiexec after cancellation: {ex.Message}");
+            Log.Warn($"Failed to kill msiexec after cancellation: {ex.Message}");
         }
     }
 }

@@ -126,7 +126,7 @@ namespace ZalroRia.ViewModels.SwitchDashboard
                 // Check the switch has an IP address and a protocol
                 if (string.IsNullOrWhiteSpace(ipAddress) || string.IsNullOrWhiteSpace(protocol))
                 {
-                    Log.Warn("DashboardViewModel", "Cannot open web interface: IP or protocol is null/empty.");
+                    Log.Warn("Cannot open web interface: IP or protocol is null/empty.");
                     return;
                 }
                 string targetBrowserProtocol = protocol.Equals("https-relaxed", StringComparison.OrdinalIgnoreCase) ? "https" : protocol;
@@ -145,7 +145,7 @@ namespace ZalroRia.ViewModels.SwitchDashboard
             {
                 // This method is async void, so any exception not caught here would escape to the
                 // dispatcher.
-                Log.Warn("DashboardViewModel", $"Error opening web interface: {ex.Message}");
+                Log.Warn($"Error opening web interface: {ex.Message}");
             }
             finally
             {

@@ -340,7 +340,7 @@ namespace ZalroRia.ViewModels.SwitchDashboard
             }
             catch (Exception ex)
             {
-                Log.Warn(nameof(SwitchStateViewModel), $"Error during retry: {ex.Message}");
+                Log.Warn($"Error during retry: {ex.Message}");
             }
         }
 
@@ -454,7 +454,7 @@ namespace ZalroRia.ViewModels.SwitchDashboard
             }
             catch (Exception ex)
             {
-                Log.Warn(nameof(SwitchStateViewModel), $"Error during login: {ex.Message}");
+                Log.Warn($"Error during login: {ex.Message}");
             }
             finally
             {
@@ -524,13 +524,13 @@ namespace ZalroRia.ViewModels.SwitchDashboard
                     // from monitor events.
                     if (!await _switchAuthenticator.RebootAsync(CancellationToken.None).ConfigureAwait(false))
                     {
-                        Log.Warn(nameof(SwitchStateViewModel), "Reboot command did not succeed.");
+                        Log.Warn("Reboot command did not succeed.");
                     }
                 }
             }
             catch (Exception ex)
             {
-                Log.Warn(nameof(SwitchStateViewModel), $"Error during reboot: {ex.Message}");
+                Log.Warn($"Error during reboot: {ex.Message}");
             }
         }
 
