@@ -70,6 +70,8 @@ namespace ZalroRia.Utils
 
         private Log()
         {
+            // While tests run nothing is logged, so no log level, file or handler is set up.
+            if (IsTesting) return;
             InitializeAndRefreshLogLevel();
             InitializeLogWriter();
             CleanupOldLogs(Path.GetDirectoryName(_logFilePath));

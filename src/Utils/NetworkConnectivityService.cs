@@ -78,7 +78,7 @@ namespace ZalroRia.Utils
         /// The handler, clock and link check are parameters so a caller can replace them;
         /// disposeHandler decides whether disposing the HttpClient also disposes the handler.
         /// </summary>
-        private NetworkConnectivityService(
+        internal NetworkConnectivityService(
             HttpMessageHandler handler,
             bool disposeHandler,
             TimeProvider timeProvider,

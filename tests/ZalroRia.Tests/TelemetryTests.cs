@@ -1,0 +1,69 @@
+using Telvonex.Telemetry;
+using ZalroRia.Telemetry;
+using ZalroRia.Telemetry.Service;
+
+namespace ZalroRia.Tests;
+
+public class TelemetryTests
+{
+    private sealed class Context : ITelemetryContext
+    {
+        public string InstrumentationKey => "test";
+        public string UserId => "user-id";
+        public string SessionId { get; } = Guid.NewGuid().ToString();
+        public string UserAgent => "tests";
+        public string ProductName => "ZalroRiaTests";
+        public string ProductVersion => "1.0.0";
+        public string OperatingSystem => "test";
+        public bool MessageLimiterActive => true;
+        public int MessageLimiterMaxMessages => 150;
+        public TimeSpan MessageLimiterOvertimeSpan => TimeSpan.FromMinutes(1);
+        public IDictionary<string, string> CustomProperties => new Dictionary<string, string> { { "ComputerModel", "test" } };
+        public IExtendedTelemetryProcessor[] GetCustomExtendedTelemetryProcessor() => Array.Empty<IExtendedTelemetryProcessor>();
+    }
+
+    [Fact]
+    public async Task QueuedRecordsReachTheBackendSanitized()
+    {
+        var permission = new FakePermission();
+        var manager = new TelemetryRecordManager(permission);
+        var instance = new TelemetryInstance(new Context());
+        var transmission = new TelemetryTransmissionService(permission, manager,
+            new Lazy<ITelemetryProcessing>(() => throw new InvalidOperationException("not used")),
+            instance, () => new Dictionary<string, string>(), new FakeConnectivity());
+
+        var record = manager.CreateTelemetryRecord(TelemetryCategory.Error, "SaveFailed",
+            exception: new IOException(@"C:\Users\alice\Documents\report.zip is locked"));
+        await manager.SetTelemetryRecord(record);
+        await manager.SetTelemetryRecord(manager.CreateTelemetryRecord(TelemetryCategory.App, "Started"));
+        await transmission.SendBatchAsync(10, isFlush: true, CancellationToken.None);
+
+        string[] lines = File.ReadAllLines(instance.FilePath);
+        Assert.Contains(lines, l => l.Contains("\tException\t") && l.Contains(@"C:\Users\<user>\Documents\report.zip is locked"));
+        Assert.Contains(lines, l => l.Contains("\tEvent\t") && l.Contains("Started"));
+        Assert.False(manager.HasPendingTelemetry);
+
+        // Without consent no record is even created.
+        permission.Allowed = false;
+        Assert.Null(manager.CreateTelemetryRecord(TelemetryCategory.App, "Ignored"));
+    }
+
+    [Fact]
+    public void SanitizerMasksWhatIdentifiesTheUserOrMachine()
+    {
+        Assert.Equal(string.Empty, TelemetrySanitizer.Sanitize(null));
+        Assert.Equal(@"Open C:\Users\<user>\AppData failed", TelemetrySanitizer.Sanitize(@"Open C:\Users\bob.smith\AppData failed"));
+        Assert.Equal("Mail <email> now", TelemetrySanitizer.Sanitize("Mail jane.doe@example.com now"));
+        if (Environment.MachineName.Length >= 3)
+            Assert.DoesNotContain(Environment.MachineName, TelemetrySanitizer.Sanitize($"Host {Environment.MachineName} down"), StringComparison.OrdinalIgnoreCase);
+        Assert.Equal("Port 8080 closed", TelemetrySanitizer.Sanitize("Port 8080 closed"));
+    }
+
+    [Fact]
+    public void ExceptionSummaryNamesTheTypeAndItsCause()
+    {
+        Assert.Equal("IOException", TelemetrySanitizer.ExceptionSummary(new IOException("x")));
+        Assert.Equal("InvalidOperationException (TimeoutException)",
+            TelemetrySanitizer.ExceptionSummary(new InvalidOperationException("x", new TimeoutException())));
+    }
+}

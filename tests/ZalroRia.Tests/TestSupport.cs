@@ -1,0 +1,66 @@
+using System.Net;
+using System.Runtime.CompilerServices;
+using ZalroRia.SwitchUtils;
+using ZalroRia.Telemetry;
+using ZalroRia.Utils;
+
+namespace ZalroRia.Tests;
+
+internal static class TestSupport
+{
+    /// <summary>Nothing is logged while the tests run.</summary>
+    [ModuleInitializer]
+    internal static void Initialize() => Log.IsTesting = true;
+}
+
+/// <summary>Answers every request with the response the test gives, and records the requests.</summary>
+internal sealed class StubHandler : HttpMessageHandler
+{
+    private readonly Func<HttpRequestMessage, HttpResponseMessage> _respond;
+
+    public StubHandler(Func<HttpRequestMessage, HttpResponseMessage> respond) => _respond = respond;
+
+    public StubHandler(HttpStatusCode status, string body = "") : this(_ => new HttpResponseMessage(status) { Content = new StringContent(body) })
+    {
+    }
+
+    public List<(HttpRequestMessage Request, string? Body)> Requests { get; } = new();
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        string? body = request.Content == null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
+        Requests.Add((request, body));
+        return _respond(request);
+    }
+}
+
+internal sealed class FakeConnectivity : INetworkConnectivityService
+{
+    public bool IsInternetAvailable { get; set; } = true;
+    public event EventHandler<bool>? InternetAvailabilityChanged;
+    public Task InitializeAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+    public void Raise(bool available) { IsInternetAvailable = available; InternetAvailabilityChanged?.Invoke(this, available); }
+    public void Dispose() { }
+}
+
+internal sealed class FakePermission : ITelemetryPermissionService
+{
+    public bool Allowed { get; set; } = true;
+    public bool IsTelemetryAllowed() => Allowed;
+    public void SetTelemetryAllowed(bool isTelemetryAllowed) => Allowed = isTelemetryAllowed;
+}
+
+internal sealed class MemoryCredentialStore : ICredentialStore
+{
+    public Dictionary<string, string> Secrets { get; } = new();
+    public bool Exists(string target) => Secrets.ContainsKey(target);
+    public bool Save(string target, string userName, string secret) { Secrets[target] = secret; return true; }
+    public string Load(string target) => Secrets.TryGetValue(target, out var s) ? s : null!;
+    public bool Remove(string target) { Secrets.Remove(target); return true; }
+}
+
+internal sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("zalroria-tests-").FullName;
+    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
