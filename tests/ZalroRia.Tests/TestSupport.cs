@@ -10,7 +10,12 @@ internal static class TestSupport
 {
     /// <summary>Nothing is logged while the tests run.</summary>
     [ModuleInitializer]
-    internal static void Initialize() => Log.IsTesting = true;
+    internal static void Initialize()
+    {
+        Log.IsTesting = true;
+        // The English texts beside the test binary, as the program loads them at start.
+        Configuration.AppInfo.InitializeEssentials();
+    }
 }
 
 /// <summary>Answers every request with the response the test gives, and records the requests.</summary>

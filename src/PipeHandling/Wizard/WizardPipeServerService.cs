@@ -231,6 +231,27 @@ namespace ZalroRia.PipeHandling.Wizard
         /// </summary>
         private void LaunchElevatedProcess(List<IWizardTask> tasksToExecute, string authToken)
         {
+            // The runas verb only takes effect with UseShellExecute = true. This also means no
+            // output redirection or handle to the child's streams is used here.
+            var processInfo = new ProcessStartInfo
+            {
+                FileName = Environment.ProcessPath!,
+                Arguments = BuildElevatedArguments(tasksToExecute, authToken),
+                Verb = "runas", // Triggers UAC prompt
+                UseShellExecute = true
+            };
+
+            // The returned Process is not kept; the child is observed only through the pipe. A
+            // refused prompt surfaces here as a Win32Exception.
+            Process.Start(processInfo);
+        }
+
+        /// <summary>
+        /// The single command-line argument of the elevated helper: Base64 of the JSON
+        /// ElevatedTaskArguments that App and ElevatedTaskHandler read.
+        /// </summary>
+        internal static string BuildElevatedArguments(IEnumerable<IWizardTask> tasksToExecute, string authToken)
+        {
             // Tasks are identified to the child by TaskType, not by list position, so the child
             // resolves them by type name. Duplicates are kept and serialized in order.
             var taskIdentifiers = tasksToExecute.Select(t => t.TaskType).ToList();
@@ -250,21 +271,7 @@ namespace ZalroRia.PipeHandling.Wizard
             // The whole argument object is Base64 text, so the command line carries no quotes or
             // spaces. The token therefore reaches the child as one argument.
             string argsJson = JsonSerializer.Serialize(elevatedArgs);
-            string argsBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(argsJson));
-
-            // The runas verb only takes effect with UseShellExecute = true. This also means no
-            // output redirection or handle to the child's streams is used here.
-            var processInfo = new ProcessStartInfo
-            {
-                FileName = Environment.ProcessPath!,
-                Arguments = argsBase64,
-                Verb = "runas", // Triggers UAC prompt
-                UseShellExecute = true
-            };
-
-            // The returned Process is not kept; the child is observed only through the pipe. A
-            // refused prompt surfaces here as a Win32Exception.
-            Process.Start(processInfo);
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(argsJson));
         }
 
         /// <summary>

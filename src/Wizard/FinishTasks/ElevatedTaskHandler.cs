@@ -73,7 +73,7 @@ namespace ZalroRia.Wizard.FinishTasks
         /// Converts a base64-encoded JSON string containing serialized task identifiers into a list of strings.
         /// </summary>
         /// <param name="base64EncodedTasks">Base64-encoded JSON string containing serialized task identifiers.</param>
-        private static List<string> DeserializeTaskIdentifiers(string base64EncodedTasks)
+        internal static List<string> DeserializeTaskIdentifiers(string base64EncodedTasks)
         {
             // TaskData is a second, separate layer of Base64 JSON, a string array, nested inside
             // the outer payload.
