@@ -81,7 +81,7 @@ namespace ZalroRia.Configuration
         /// <summary>
         /// Sets the current version of the application.
         /// </summary>
-        private static void SetCurrentVersion()
+        internal static void SetCurrentVersion()
         {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             // Revision is dropped so version comparisons use only major, minor and build. This

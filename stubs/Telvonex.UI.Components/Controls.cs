@@ -19,6 +19,7 @@ namespace Telvonex.UI.Components.Controls
             border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
             border.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            BackgroundProperty.OverrideMetadata(typeof(Card), new FrameworkPropertyMetadata(SystemColors.WindowBrush));
             TemplateProperty.OverrideMetadata(typeof(Card),
                 new FrameworkPropertyMetadata(new ControlTemplate(typeof(Card)) { VisualTree = border }));
         }

@@ -15,6 +15,7 @@ internal static class TestSupport
         Log.IsTesting = true;
         // The English texts beside the test binary, as the program loads them at start.
         Configuration.AppInfo.InitializeEssentials();
+        Configuration.AppInfo.SetCurrentVersion();
     }
 }
 
@@ -68,4 +69,18 @@ internal sealed class TempFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("zalroria-tests-").FullName;
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
+
+/// <summary>Telemetry that creates no records, for classes that only report through it.</summary>
+internal sealed class NoTelemetry : ITelemetryService
+{
+    public void Start() { }
+    public TelemetryRecord CreateTelemetryRecord(TelemetryCategory category, string label, TelemetryProperties properties = null!, Exception exception = null!) => null!;
+    public void SetTelemetryRecord(TelemetryRecord record, bool limitBypass = false) { }
+    public void SendEventOrException(TelemetryRecord record, bool flush = false, bool limitBypass = false) { }
+    public Task FlushAsync() => Task.CompletedTask;
+    public Task SendExitTelemetryAsync(string closedWindowName) => Task.CompletedTask;
+    public bool IsTelemetryAllowed() => false;
+    public Task SetTelemetryAllowedAsync(bool isTelemetryAllowed) => Task.CompletedTask;
+    public void SetCatchExceptionTelemetry(TelemetryCategory category, string label, Exception ex, string errorMessage = null!, bool includeStackTrace = false, bool limitBypass = false) { }
 }
