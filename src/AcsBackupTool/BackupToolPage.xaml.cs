@@ -92,7 +92,6 @@ namespace ZalroRia.AcsBackupTool
             _copyBackupFile = copyBackupFile ?? throw new ArgumentNullException(nameof(copyBackupFile));
             _copyBackupFile.SetViewModel(_backupToolViewModel);
             _copyBackupFile.NavigateBack += OnNavigateBack;
-            _backupService.UpdateUIAndHandleExceptionEvent += OnUpdateUIAndHandleException;
             DataContext = _backupToolViewModel;
 
             _backupStatusTimerService.TimerElapsed += OnTimerElapsed;
@@ -439,6 +438,7 @@ namespace ZalroRia.AcsBackupTool
             // Subscribed on Loaded and removed on Unloaded, so the pair stays balanced when the
             // page is loaded again.
             _connectivityService.InternetAvailabilityChanged += NetworkAvailabilityChanged;
+            _backupService.UpdateUIAndHandleExceptionEvent += OnUpdateUIAndHandleException;
             InitializeBackupToolPage();
         }
 

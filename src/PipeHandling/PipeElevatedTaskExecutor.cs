@@ -21,22 +21,11 @@ namespace ZalroRia.PipeHandling
         /// <returns>True when the elevated process reports success.</returns>
         public static async Task<bool> ExecuteElevatedTaskForAccessAsync(string folderPath)
         {
-            var args = new ElevatedTaskArguments
-            {
-                TaskData = folderPath,
-                Feature = "backupTool"
-            };
-
-            var json = JsonConvert.SerializeObject(args);
-            // Base64 keeps the JSON as one command-line argument with no quoting or escaping
-            // needed.
-            var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
-            
             // The "runas" verb requires UseShellExecute; it starts this same executable elevated.
             var startInfo = new ProcessStartInfo
             {
                 FileName = Environment.ProcessPath,
-                Arguments = base64,
+                Arguments = BuildArguments(folderPath),
                 Verb = "runas",
                 UseShellExecute = true
             };
@@ -72,6 +61,24 @@ namespace ZalroRia.PipeHandling
                 Console.WriteLine("Error in named pipe client");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The single command-line argument of the elevated helper: Base64 of the JSON
+        /// ElevatedTaskArguments that App reads.
+        /// </summary>
+        internal static string BuildArguments(string folderPath)
+        {
+            var args = new ElevatedTaskArguments
+            {
+                TaskData = folderPath,
+                Feature = "backupTool"
+            };
+
+            var json = JsonConvert.SerializeObject(args);
+            // Base64 keeps the JSON as one command-line argument with no quoting or escaping
+            // needed.
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
         }
     }
 }
