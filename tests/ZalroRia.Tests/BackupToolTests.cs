@@ -134,11 +134,6 @@ public class FileCopyServiceTests
         Assert.True(await service.CancelAndDeleteAsync(cancelled));
         Assert.False(File.Exists(cancelled));
     }
-
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
-    }
 }
 
 public class BackupDestinationTests

@@ -72,12 +72,6 @@ public class FileDownloaderTests
         var offline = new FileDownloader(new HttpClientFactory(new HttpClient(handler), new HttpClient(handler)), new FakeConnectivity { IsInternetAvailable = false });
         await Assert.ThrowsAsync<HttpRequestException>(() => offline.DownloadFileAsync("https://download.vendor.example/setup.msi", target, null, CancellationToken.None));
     }
-
-    /// <summary>Reports at once on the calling thread.</summary>
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
-    }
 }
 
 public class InstallerMetadataValidatorTests

@@ -84,3 +84,9 @@ internal sealed class NoTelemetry : ITelemetryService
     public Task SetTelemetryAllowedAsync(bool isTelemetryAllowed) => Task.CompletedTask;
     public void SetCatchExceptionTelemetry(TelemetryCategory category, string label, Exception ex, string errorMessage = null!, bool includeStackTrace = false, bool limitBypass = false) { }
 }
+
+/// <summary>Reports at once on the calling thread.</summary>
+internal sealed class SyncProgress(Action<double> report) : IProgress<double>
+{
+    public void Report(double value) => report(value);
+}
