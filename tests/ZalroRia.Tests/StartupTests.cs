@@ -33,8 +33,11 @@ public class StartupTests
     }
 
     [Fact]
-    public void LicenseAgreementShipsBesideTheProgram()
+    public void LicenseAgreementsShipWithTheProgram()
     {
         Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Resources", "LicenseAgreements", "ArtLicenseAgreement.txt")));
+        // The Camera Station Pro landing page loads its EULA from this embedded resource.
+        Assert.Contains("ZalroRia.Resources.LicenseAgreements.AcsProLicenseAgreement.rtf",
+            typeof(ZalroRia.Configuration.AppInfo).Assembly.GetManifestResourceNames());
     }
 }

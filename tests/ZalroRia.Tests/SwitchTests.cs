@@ -102,9 +102,10 @@ public class SwitchConnectionTests
     }
 
     [Fact]
-    public async Task LoginStoresTheTokenAndAFailedLoginLeavesNone()
+    public async Task LoginStoresTheTokenLogoutRemovesItAndAFailedLoginLeavesNone()
     {
-        var tokens = new TokenManager(new MemoryCredentialStore());
+        var store = new MemoryCredentialStore();
+        var tokens = new TokenManager(store);
         string answer = "{\"auth_token\":\"tok-1\"}";
         var status = HttpStatusCode.OK;
         var handler = new StubHandler(_ => new HttpResponseMessage(status) { Content = new StringContent(answer) });
@@ -124,7 +125,19 @@ public class SwitchConnectionTests
         Assert.Equal("https://127.0.0.1/api/authentication/user/login/", login.Request.RequestUri!.ToString());
         Assert.Equal("{\"user\":\"admin\",\"passwd\":\"secret\"}", login.Body);
 
-        tokens.ClearToken();
+        // Logging out from Settings forgets the remembered token and revokes it on the switch.
+        store.Save(TokenManager.TokenKey, "token", "tok-1");
+        var logout = new SwitchLogoutService(monitor, tokens, authenticator, new NoTelemetry());
+        Assert.True(logout.CanLogout);
+        Assert.True(logout.Logout());
+        Assert.Null(tokens.GetTokenAsStringTransient());
+        Assert.False(store.Exists(TokenManager.TokenKey));
+        Assert.False(monitor.IsAuthenticated);
+        for (int i = 0; i < 50 && !handler.Requests.Any(r => r.Request.RequestUri!.AbsolutePath.EndsWith("/logout/")); i++)
+            await Task.Delay(20);
+        var revoke = handler.Requests.Single(r => r.Request.RequestUri!.AbsolutePath == "/api/authentication/user/logout/").Request;
+        Assert.Equal(new AuthenticationHeaderValue("Token", "tok-1"), revoke.Headers.Authorization);
+
         status = HttpStatusCode.Forbidden;
         answer = "{\"remaining_block_time\":120}";
         result = await authenticator.AuthenticateAsync("admin", Secure("wrong"), CancellationToken.None);
