@@ -2,12 +2,10 @@ using ZalroRia.Configuration;
 using ZalroRia.Controls;
 using ZalroRia.DataModels;
 using ZalroRia.Utils;
-using QRCoder.Xaml;
 using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using static QRCoder.QRCodeGenerator;
 
 namespace ZalroRia.Pages
 {
@@ -71,8 +69,7 @@ namespace ZalroRia.Pages
                 throw new ArgumentException("URL cannot be null or empty", nameof(url));
             }
 
-            var qrCodeXaml = new XamlQRCode(new QRCoder.QRCodeGenerator().CreateQrCode(url, ECCLevel.Q));
-            control.Source = qrCodeXaml.GetGraphic(200);
+            CommonUtils.GenerateQRCode(control, url);
         }
     }
 }

@@ -9,6 +9,8 @@ using ZalroRia.Configuration;
 using System.ComponentModel;
 using System.Windows;
 using System.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using ZalroRia.DependencyInjection;
 
 namespace ZalroRia.Utils
 {
@@ -70,7 +72,7 @@ namespace ZalroRia.Utils
 
             try
             {
-                _latestPublishedArt = await apiService.GetLatestPublishedVersionInfoAsync(_apiUrl, artApiPath);
+                _latestPublishedArt = (await apiService.GetLatestPublishedVersionInfoAsync(_apiUrl, artApiPath))?.Value;
 
                 // Only a strictly newer published version counts; an equal one reports no update.
                 return _latestPublishedArt != null && _latestPublishedArt.VersionNumber.CompareTo(_installedArtVersion) > 0;
@@ -118,7 +120,7 @@ namespace ZalroRia.Utils
                 var expectedLength = _latestPublishedArt.Length;
 
                 var success = await Task.Run(() =>
-                    FileIntegrityChecker.ValidateFileIntegrity(filePath, expectedLength, expectedSha512));
+                    FileIntegrityChecker.ValidateFileIntegrity(filePath, expectedLength, expectedSha512, false, ServiceProviderBuilder.ServiceProvider.GetRequiredService<INetworkConnectivityService>()));
 
                 // A file with the wrong size or hash is deleted so it never reaches the installer.
                 if (!success && File.Exists(filePath))

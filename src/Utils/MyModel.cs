@@ -1,3 +1,5 @@
+using ZalroRia.Controls;
+
 namespace ZalroRia.Utils
 {
     public class MyModel
@@ -30,7 +32,7 @@ namespace ZalroRia.Utils
             ModelName = modelProperties.ModelName;
             WebUrl = modelProperties.WebUrl;
             PiaId = modelProperties.PiaId;
-            HasSwitch = modelProperties.HasSwitch;
+            HasSwitch = modelProperties.HasManagedSwitch;
             IsWorkstation = modelProperties.IsWorkstation;
         }
     }

@@ -9,6 +9,8 @@ using ZalroRia.Controls;
 using ZalroRia.DataModels;
 using System.Net.Sockets;
 using System.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
+using ZalroRia.DependencyInjection;
 
 namespace ZalroRia.Utils
 {
@@ -18,6 +20,8 @@ namespace ZalroRia.Utils
     internal class NetworkUtils
     {
         private static readonly Translations translation = AppInfo.Translation;
+
+        public static bool IsInternetAvailable => ServiceProviderBuilder.ServiceProvider.GetRequiredService<INetworkConnectivityService>().IsInternetAvailable;
 
         /// <summary>
         /// Opens the specified URL in the default browser.
