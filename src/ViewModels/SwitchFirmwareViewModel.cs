@@ -499,6 +499,7 @@ namespace ZalroRia.ViewModels
         {
             bool newerAvailable = CheckIfNewFirmwareAvailable();
             IsNewerVersionAvailable = newerAvailable;
+            IsReleaseNotesVisible = newerAvailable && !string.IsNullOrEmpty(ReleaseNotesUrl);
             bool hasVersionInfo = !string.IsNullOrWhiteSpace(LocalFirmwareVersion);
 
             switch (UpdateState)
