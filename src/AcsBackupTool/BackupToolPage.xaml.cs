@@ -384,7 +384,7 @@ namespace ZalroRia.AcsBackupTool
         {
             if (!CommonUtils.IsProcessRunning(_processName))
             {
-                UpdateUI(translation.AcsBackupTool.ServiceNotRunning, enableStartBackupButton: false, enableOtherButtons: true);
+                UpdateUI(string.Format(translation.AcsBackupTool.ServiceNotRunning, BackupToolVariables.TrackType), enableStartBackupButton: false, enableOtherButtons: true);
             }
             else
             {

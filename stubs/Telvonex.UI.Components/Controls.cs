@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
+using Telvonex.UI.Telemetry;
 
 namespace Telvonex.UI.Components.Controls
 {
@@ -42,6 +43,12 @@ namespace Telvonex.UI.Components.Controls
             get => (ControlTemplate?)GetValue(IconTemplateProperty);
             set => SetValue(IconTemplateProperty, value);
         }
+
+        protected override void OnClick()
+        {
+            Interaction.RaiseClick(this);
+            base.OnClick();
+        }
     }
 
     /// <summary>A busy indicator: an indeterminate progress bar.</summary>
@@ -53,5 +60,23 @@ namespace Telvonex.UI.Components.Controls
     /// <summary>An on/off switch.</summary>
     public class ToggleSwitch : ToggleButton
     {
+        protected override void OnClick()
+        {
+            Interaction.RaiseClick(this);
+            base.OnClick();
+        }
+    }
+
+    /// <summary>Reports a click on a control to the UI interaction telemetry, before the click's handlers run.</summary>
+    internal static class Interaction
+    {
+        public static void RaiseClick(FrameworkElement control) =>
+            UserInteractionTelemetry.Raise(control, new UserInteractionEventArgs
+            {
+                TelemetryName = control.Name,
+                TelemetrySource = Window.GetWindow(control)?.GetType().Name ?? "",
+                TelemetryType = control.GetType().Name,
+                ActionType = "Click"
+            });
     }
 }

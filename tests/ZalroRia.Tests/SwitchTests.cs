@@ -138,8 +138,11 @@ public class SwitchConnectionTests
         var revoke = handler.Requests.Single(r => r.Request.RequestUri!.AbsolutePath == "/api/authentication/user/logout/").Request;
         Assert.Equal(new AuthenticationHeaderValue("Token", "tok-1"), revoke.Headers.Authorization);
 
+        // A blocked login, even one whose answer carries a token, stores no token and ends a
+        // logged-in state.
+        monitor.SetAuthenticationState(true);
         status = HttpStatusCode.Forbidden;
-        answer = "{\"remaining_block_time\":120}";
+        answer = "{\"auth_token\":\"tok-2\",\"remaining_block_time\":120}";
         result = await authenticator.AuthenticateAsync("admin", Secure("wrong"), CancellationToken.None);
         Assert.Equal((false, true, 120), result);
         Assert.Null(tokens.GetTokenAsStringTransient());

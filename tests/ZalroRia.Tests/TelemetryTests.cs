@@ -49,6 +49,29 @@ public class TelemetryTests
     }
 
     [Fact]
+    public void UiClicksAreRecordedAsInteractionsAndBlankOnesDropped()
+    {
+        var manager = new TelemetryRecordManager(new FakePermission());
+        var handler = new UserInteractionHandler(manager,
+            new Lazy<ITelemetryProcessing>(() => throw new InvalidOperationException("not used")), new FakeConnectivity());
+        handler.AttachHandleUserInteraction();
+        try
+        {
+            Telvonex.UI.Telemetry.UserInteractionTelemetry.Raise(this, new() { TelemetryName = "", TelemetrySource = "MainWindow", TelemetryType = "IconButton", ActionType = "Click" });
+            Assert.False(manager.HasPendingTelemetry);
+
+            Telvonex.UI.Telemetry.UserInteractionTelemetry.Raise(this, new() { TelemetryName = "saveButton", TelemetrySource = "MainWindow", TelemetryType = "IconButton", ActionType = "Click" });
+            Assert.True(manager.TelemetryQueue.TryDequeue(out var record));
+            Assert.Equal(TelemetryCategory.UserInteraction, record.Category);
+            Assert.Equal("Click save button icon button main window", record.Label);
+        }
+        finally
+        {
+            handler.DetachHandleUserInteraction();
+        }
+    }
+
+    [Fact]
     public void SanitizerMasksWhatIdentifiesTheUserOrMachine()
     {
         Assert.Equal(string.Empty, TelemetrySanitizer.Sanitize(null));
