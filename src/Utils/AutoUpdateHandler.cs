@@ -120,7 +120,7 @@ namespace ZalroRia.Utils
                 var expectedLength = _latestPublishedArt.Length;
 
                 var success = await Task.Run(() =>
-                    FileIntegrityChecker.ValidateFileIntegrity(filePath, expectedLength, expectedSha512, false, ServiceProviderBuilder.ServiceProvider.GetRequiredService<INetworkConnectivityService>()));
+                    ServiceProviderBuilder.ServiceProvider.GetRequiredService<IFileIntegrityService>().ValidateFileIntegrity(filePath, expectedLength, expectedSha512));
 
                 // A file with the wrong size or hash is deleted so it never reaches the installer.
                 if (!success && File.Exists(filePath))
