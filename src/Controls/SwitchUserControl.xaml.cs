@@ -364,7 +364,7 @@ namespace ZalroRia.Controls
         {
             try
             {
-                string checksum = GetChecksum(GetSwitchBin);
+                string checksum = e.Error == null && !e.Cancelled ? GetChecksum(GetSwitchBin) : null;
                 OpenSwitchInterfaceButton.Visibility = Visibility.Visible;
                 // GetChecksum returns lowercase hex, so the comparison ignores case to accept a
                 // published hash in either case.
@@ -417,14 +417,14 @@ namespace ZalroRia.Controls
             catch { switchWebClient.CancelAsync(); }
         }
 
-        private async void SwitchInstallerWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void SwitchInstallerWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
                 Dispatcher.Invoke(() => { StartedInstallationUI(); });
                 // The token comes from a validated session or from the login popup opened in the
                 // click handler.
-                await SwitchInstallUtils.SwitchInstallHandler(SwitchTokenManager.SecureToken);
+                SwitchInstallUtils.SwitchInstallHandler(SwitchTokenManager.SecureToken).GetAwaiter().GetResult();
                 Dispatcher.Invoke(async () =>
                 {
                     // Install failure is reported through this flag, not as an exception.
@@ -659,7 +659,7 @@ namespace ZalroRia.Controls
                 DeterminedProtocol = await SwitchUtils.DetermineProtocol.DetermineProtocolAsync();
                 try
                 {
-                    if (NetworkUtils.CheckForConnectionWithPing(LastKnownSwitchIP) && DeterminedProtocol != null) { NetworkUtils.OpenUrl(SwitchUrl); }
+                    if (NetworkUtils.CheckForConnectionWithPing(LastKnownSwitchIP) && DeterminedProtocol != null) { NetworkUtils.OpenUrl(DeterminedProtocol + LastKnownSwitchIP); }
                     else { throw new Exception(); }
                 }
                 catch
@@ -709,6 +709,7 @@ namespace ZalroRia.Controls
             }
             else
             {
+                Switchworker.DoWork -= Switchworker_DoWork;
                 Switchworker.DoWork += Switchworker_DoWork;
                 Switchworker.RunWorkerAsync();
             }
