@@ -93,11 +93,11 @@ namespace ZalroRia
         //on page load
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            // Only patterns containing "HH:mm" count as 24-hour; a pattern like "H:mm" gets the
+            // Patterns using the 24-hour "H" specifier count as 24-hour; other patterns get the
             // am/pm hour list.
             string ShortTimePatern = DateTimeFormatInfo.CurrentInfo.ShortTimePattern.ToString();
 
-            if(ShortTimePatern.Contains("HH:mm"))
+            if(ShortTimePatern.Contains("H"))
             {
                 twentyFourHourtime = true;
             }
@@ -136,8 +136,6 @@ namespace ZalroRia
                 }
                 else
                 {
-                    hourComboBox.SelectedItem = Settings.Default.Hour;
-                    minuteComboBox.SelectedItem = Settings.Default.Minute;
                     timezoneBox.SelectedIndex = Settings.Default.TimeZone;
                     if (changed == true)
                     {
@@ -183,6 +181,11 @@ namespace ZalroRia
                         minuteComboBox.Items.Add(i.ToString("00"));
                     }
                 }
+                if (Settings.Default.TimeZone != 0)
+                {
+                    hourComboBox.SelectedItem = Settings.Default.Hour;
+                    minuteComboBox.SelectedItem = Settings.Default.Minute;
+                }
             }
             catch
             {
@@ -219,12 +222,12 @@ namespace ZalroRia
                 // whatever it held before.
                 if(HourPicked.ToString().Contains("am"))
                 {
-                    HourPicked = HourPicked.ToString().Replace("am", "");
+                    HourPicked = HourPicked.ToString().Replace("am", "").Trim();
                     AmPm = " am";
                 }
                 if (HourPicked.ToString().Contains("pm"))
                 {
-                    HourPicked = HourPicked.ToString().Replace("pm", "");
+                    HourPicked = HourPicked.ToString().Replace("pm", "").Trim();
                     AmPm = " pm";
                 }
 
@@ -313,7 +316,7 @@ namespace ZalroRia
 
                     // This is written before the server check, so the service is set to start
                     // automatically even when the server is rejected.
-                    sw.WriteLine("sc config w32time start = auto");
+                    sw.WriteLine("sc config w32time start= auto");
 
                     if (!IsValidNtpServer(NtpPicked))
                     {
@@ -541,6 +544,7 @@ namespace ZalroRia
         /// </summary>
         private void DatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (DatePicker.SelectedDate == null) return;
             SetDate = (DateTime)DatePicker.SelectedDate;
             DatePicked = DatePicker.Text;
             Settings.Default.Date = SetDate;
