@@ -92,6 +92,16 @@ namespace ZalroRia
             Window.GetWindow(this).Close();
             // Clearing these flags lets the next dialog open without a stale segment error.
             // NetworkPage.alert is left as it is here.
+            IPTextbox2.getNumberBool = false;
+            IPTextbox2.getNumberBool255 = false;
+            IPTextboxSubnet2.getNumberBool = false;
+            IPTextboxSubnet2.getNumberBool255 = false;
+            IPTextboxDGW2.getNumberBool = false;
+            IPTextboxDGW2.getNumberBool255 = false;
+            IPTextboxDNS_2.getNumberBool = false;
+            IPTextboxDNS_2.getNumberBool255 = false;
+            IPTextboxDNS2_2.getNumberBool = false;
+            IPTextboxDNS2_2.getNumberBool255 = false;
             IPTextbox.getNumberBool = false;
             IPTextbox.getNumberBool255 = false;
             IPTextboxSubnet.getNumberBool = false;
@@ -110,6 +120,16 @@ namespace ZalroRia
             Window.GetWindow(this).Close();
             // Only OK clears the page alert.
             NetworkPage.alert = false;
+            IPTextbox2.getNumberBool = false;
+            IPTextbox2.getNumberBool255 = false;
+            IPTextboxSubnet2.getNumberBool = false;
+            IPTextboxSubnet2.getNumberBool255 = false;
+            IPTextboxDGW2.getNumberBool = false;
+            IPTextboxDGW2.getNumberBool255 = false;
+            IPTextboxDNS_2.getNumberBool = false;
+            IPTextboxDNS_2.getNumberBool255 = false;
+            IPTextboxDNS2_2.getNumberBool = false;
+            IPTextboxDNS2_2.getNumberBool255 = false;
             IPTextbox.getNumberBool = false;
             IPTextbox.getNumberBool255 = false;
             IPTextboxSubnet.getNumberBool = false;
