@@ -183,7 +183,7 @@ namespace ZalroRia
             {
                 // If successfully Parsed from a String to an int
                 // It's Over based range error window
-                if (!(System.Text.RegularExpressions.Regex.IsMatch(FirstSegment.Text, @"\b(1?[0-9]{1,2}|2[0-2][0-3]|22[0-3])\b")) || tempNumber < 1)
+                if (!(System.Text.RegularExpressions.Regex.IsMatch(FirstSegment.Text, @"\b(1?[0-9]{1,2}|2[01][0-9]|22[0-3])\b")) || tempNumber < 1)
                 {
                     Window window = new Window
                     {
