@@ -76,9 +76,8 @@ namespace ZalroRia
         private static readonly Regex regex = new Regex(@"/b");
 
         /// <summary>
-        /// Each part from the dot split goes to the segment at the same position. Five or more
-        /// parts would index past the four segments. With fewer parts, the remaining segments keep
-        /// their old text.
+        /// Each part from the dot split goes to the segment at the same position. Parts beyond
+        /// the fourth are ignored. With fewer parts, the remaining segments are cleared.
         /// </summary>
         private static void AddressChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs e)
         {
@@ -88,11 +87,10 @@ namespace ZalroRia
             {
                 source._suppressAddressUpdate = true;
 
-                int count = 0;
-                foreach (var segment in address.Split('.'))
+                var parts = address.Split('.');
+                for (int count = 0; count < source._segments.Count; count++)
                 {
-                    source._segments[count].Text = segment;
-                    count++;
+                    source._segments[count].Text = count < parts.Length ? parts[count] : string.Empty;
                 }
 
                 source._suppressAddressUpdate = false;
