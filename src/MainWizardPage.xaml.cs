@@ -22,10 +22,11 @@ namespace ZalroRia
         }
 
         /// <summary>
-        /// This constructor only stores the window and never calls InitializeComponent.
+        /// This constructor calls InitializeComponent and stores the window.
         /// </summary>
         public MainWizardPage(MainWizardWindow mainWizardWindow)
         {
+            InitializeComponent();
             this.mainWizardWindow = mainWizardWindow;
         }
     }
