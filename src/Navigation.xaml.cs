@@ -378,7 +378,7 @@ namespace ZalroRia
         /// </summary>
         public void SetThemeBasedOnSelection(int selectedIndex)
         {
-            if ((int)Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Themes\Personalize").GetValue("AppsUseLightTheme") == selectedIndex)
+            if (Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Themes\Personalize")?.GetValue("AppsUseLightTheme") as int? == selectedIndex)
             { 
                 var lightOrDarkTheme = selectedIndex == 0 ? @"C:\Users\Default\AppData\Local\Microsoft\Windows\Themes\oem.theme" : @"C:\Windows\Resources\Themes\GalvoRix.theme";
                 ApplyThemeInWindows(lightOrDarkTheme);
