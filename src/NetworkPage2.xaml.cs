@@ -188,6 +188,18 @@ namespace ZalroRia
             }
         }
 
+        // Re-applies the gateway rules without writing the gateway back to Settings.
+        private void RecheckGateway()
+        {
+            var text = ipTextboxDGW2.Text;
+            wrongDGW = !string.IsNullOrEmpty(text) && !new Regex(@"^([1-9]|[1-9][0-9]|1[0-9][0-9]|2[0-1][0-9]|22[0-3])(\.([0-9]|[1-9][0-9]|1[0-9][0-9]|2[0-4][0-9]|25[0-5])){3}$").IsMatch(text);
+            if (string.IsNullOrEmpty(ipTextbox2.Text) || string.IsNullOrEmpty(ipTextboxSubnet2.Text))
+            {
+                wrongDGW = true;
+            }
+            IPvalidation();
+        }
+
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) { }
 
         private void IpToggle_Checked(object sender, RoutedEventArgs e)
@@ -358,6 +370,8 @@ namespace ZalroRia
                 wrongIP = true;
                 IPvalidation(); Console.WriteLine("ID:9");
             }
+
+            RecheckGateway();
         }
 
         private void ipTextboxSubnet2_TextChanged(object sender, TextChangedEventArgs e)
@@ -413,6 +427,8 @@ namespace ZalroRia
                 wrongSub = true;
                 IPvalidation(); Console.WriteLine("ID:15");
             }
+
+            RecheckGateway();
         }
 
         private void ipTextboxDGW2_TextChanged(object sender, TextChangedEventArgs e)
@@ -510,6 +526,13 @@ namespace ZalroRia
             {
                 wrongDns1 = false;
                 IPvalidation(); Console.WriteLine("ID:26");
+            }
+
+            // Address and mask are re-checked, since their flags also depend on DNS 1 being filled.
+            if (!string.IsNullOrEmpty(ipTextboxDns1P.Text))
+            {
+                ipTextbox2_TextChanged(null, null);
+                ipTextboxSubnet2_TextChanged(null, null);
             }
         }
 
