@@ -177,7 +177,7 @@ namespace ZalroRia.Pages
                 rebootCardControl.MetadataText = translation.SwitchPage.Reboot;
                 // Call the reboot process
                 await _switchDataHandler.SwitchApiReboot();
-                SwitchDataHandler.PollingTimer.Stop();
+                SwitchDataHandler.PollingTimer?.Stop();
             }
         }
         // Event handler for Login button click
@@ -210,6 +210,9 @@ namespace ZalroRia.Pages
                 rebootCardControl.IsEnabled = true;
                 SwithConfigurationButton.IsEnabled = true;
                 rebootCardControl.UpdateStatusIndicator(Application.Current.FindResource("ActiveStatusIndicator") as Style);
+                rebootCardControl.ButtonClicked -= LoginButtonClickHandler;
+                rebootCardControl.ButtonClicked -= RebootButtonClickHandler;
+                rebootCardControl.ButtonClicked += LoginButtonClickHandler;
             }
             else
             {
