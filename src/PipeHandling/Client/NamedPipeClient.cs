@@ -219,6 +219,8 @@ public sealed class NamedPipeClient<TRequest, TResponse>(
             linkedCts.Cancel();
         } catch (OperationCanceledException) {
             // Normal cancellation - watchdog timeout or parent monitoring cancelled
+        } catch (ObjectDisposedException) {
+            // Linked source was disposed after the request finished; monitoring ends
         } catch (Exception ex) {
             // Unexpected exception in parent monitoring - log and cancel
             Log.Error($"Watchdog monitoring failed unexpectedly: {ex.GetType().Name}: {ex.Message}");
