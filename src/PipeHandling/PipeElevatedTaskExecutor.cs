@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using ZalroRia.DataModels;
 using Newtonsoft.Json;
@@ -43,9 +44,19 @@ namespace ZalroRia.PipeHandling
                         PipeDirection.InOut, 
                         PipeOptions.None);
 
-                    // Connects with no timeout; if the elevated process never opens the pipe, this
-                    // waits indefinitely.
-                    await pipeClient.ConnectAsync();
+                    // Connects with no timeout, but gives up if the elevated process exits before
+                    // it opens the pipe.
+                    using var cts = new CancellationTokenSource();
+                    var connectTask = pipeClient.ConnectAsync(cts.Token);
+                    var exitTask = process.WaitForExitAsync(cts.Token);
+                    if (await Task.WhenAny(connectTask, exitTask) != connectTask)
+                    {
+                        cts.Cancel();
+                        return false;
+                    }
+
+                    cts.Cancel();
+                    await connectTask;
 
                     using var reader = new StreamReader(pipeClient);
                     var response = await reader.ReadLineAsync();
