@@ -335,6 +335,7 @@ namespace ZalroRia.PoeMcu.ViewModels
                 await _client.SetPortPriorityAsync(_portIndex, desired, _token).ConfigureAwait(true);
                 int confirmed = await _client.GetPortPriorityAsync(_portIndex, _token).ConfigureAwait(true);
                 _confirmedPriority = confirmed;
+                SetPriorityFromDevice(confirmed);
                 if (confirmed == desired)
                     Log.Info($"PoeMcu: Port {PortNumber} priority set to {desired}: OK");
                 else
