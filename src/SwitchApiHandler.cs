@@ -34,11 +34,13 @@ namespace ZalroRia
         {
             HttpClient client = new HttpClient(DetermineProtocol.HttpFlagHandler(DetermineProtocol.AllowSelfSigned));
             IntPtr secureStringPtr = IntPtr.Zero;
+            HttpRequestMessage request = null;
+            HttpResponseMessage response = null;
 
             try
             {
                 secureStringPtr = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(secureToken);
-                var request = new HttpRequestMessage(method, url);
+                request = new HttpRequestMessage(method, url);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Token", System.Runtime.InteropServices.Marshal.PtrToStringUni(secureStringPtr));
 
                 if (isFileUpload && filePath != null)
@@ -54,7 +56,7 @@ namespace ZalroRia
                     request.Content = new StringContent(jsonData, Encoding.UTF8, "application/json");
                 }
 
-                var response = await client.SendAsync(request, cancellationToken);
+                response = await client.SendAsync(request, cancellationToken);
                 string responseBody = await response.Content.ReadAsStringAsync();
 
                 return $"Status Code: {response.StatusCode}, Response: {responseBody}";
@@ -62,6 +64,9 @@ namespace ZalroRia
 
             finally
             {
+                response?.Dispose();
+                request?.Dispose();
+                client.Dispose();
                 if (secureStringPtr != IntPtr.Zero)
                 {
                     System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(secureStringPtr);
