@@ -47,6 +47,7 @@ namespace ZalroRia.SwitchUtils
             int iterations = 0;
             SwitchUserControl.SwitchTimerOn = true;
 
+            _pingTimer?.Dispose();
             _pingTimer = new System.Threading.Timer(async state =>
             {
                 if (customCallback != null)
