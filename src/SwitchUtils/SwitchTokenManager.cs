@@ -19,6 +19,8 @@ namespace ZalroRia.SwitchUtils
             {
                 string user = unsecureToken;
 
+                SecureToken.Clear();
+
                 foreach (char c in user)
                 {
                     SecureToken.AppendChar(c);
