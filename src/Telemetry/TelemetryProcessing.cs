@@ -148,10 +148,9 @@ public class TelemetryProcessing : ITelemetryProcessing
                 Log.Debug("Ongoing telemetry processing completed.");
             }
 
-            // Setting ProcessingTask to null means a later StartProcessing reads it as not
-            // running. IsRunning compares it to Task.CompletedTask, and the null check avoids any
-            // dereference.
-            ProcessingTask = null;
+            // Resetting ProcessingTask to Task.CompletedTask means a later StartProcessing reads it
+            // as not running, since IsRunning compares it to Task.CompletedTask.
+            ProcessingTask = Task.CompletedTask;
         }
         catch (Exception ex)
         {
