@@ -423,6 +423,7 @@ public class TelemetryRecordManager : ITelemetryRecordManager
             {
                 keptRecords.Enqueue(record);
                 keptCount++;
+                continue;
             }
             else if (!isRecent)
             {
@@ -436,6 +437,12 @@ public class TelemetryRecordManager : ITelemetryRecordManager
             else
             {
                 Log.Debug($"[Spike Handling] Skipped record: '{record.Label}' (Timestamp={record.Timestamp}) - spike queue full (limit {SpikeThreshold})");
+            }
+
+            // A dropped record's dictionary entry goes too, so a later record with its key is queued again.
+            if (TelemetryRecord.TryGetValue(record.Key, out var mapped) && ReferenceEquals(mapped, record))
+            {
+                TelemetryRecord.TryRemove(record.Key, out _);
             }
         }
 
