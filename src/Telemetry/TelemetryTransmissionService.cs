@@ -150,6 +150,13 @@ namespace ZalroRia.Telemetry
                         SendEventTelemetry(record, false);
                     }
 
+                    // Sends return without throwing when offline, so keep the batch for a later attempt.
+                    if (!_connectivityService.IsInternetAvailable)
+                    {
+                        RequeueRecords(batchList);
+                        return;
+                    }
+
                     // Flush if needed
                     if (isFlush)
                         Flush();
@@ -175,6 +182,7 @@ namespace ZalroRia.Telemetry
                         // Our processing task is a long-running loop that never exits quickly by continue; instead it waits for new signals (via SignalReprocess) to try again later.
                         // Circuit breaker stays open until the cooldown has passed.
                         // The SignalReprocess mechanism continues to work even with pending, unsent records in the queue.
+                        RequeueRecords(batchList);
                         return;
                     }
 
@@ -221,6 +229,18 @@ namespace ZalroRia.Telemetry
 
             // The work above is synchronous. This await only satisfies the async signature.
             await Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Puts unsent records back on the queue and into the record map.
+        /// </summary>
+        private void RequeueRecords(List<TelemetryRecord> records)
+        {
+            foreach (var record in records)
+            {
+                _recordManager.TelemetryQueue.Enqueue(record);
+                _recordManager.TelemetryRecord.TryAdd(record.Key, record);
+            }
         }
 
 
