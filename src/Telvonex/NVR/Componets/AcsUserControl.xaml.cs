@@ -345,6 +345,10 @@ namespace Telvonex.NVR.Componets
 
             string updatedInstaller = ChangeInstallerNameBasedOnType();
             string installerExtension = GetInstallerExtension();
+            if (installerExtension == null)
+            {
+                return;
+            }
             // Assumes the Downloads folder sits directly under the user profile.
             downloadedAcsInstallerFile = downloadFolderPath + @"\" + updatedInstaller + installerExtension;
 
