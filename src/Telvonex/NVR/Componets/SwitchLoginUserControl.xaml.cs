@@ -121,6 +121,7 @@ namespace Telvonex.NVR.Componets
 
                 case SwitchAuthorizationState.Failed:
                     SwitchAuthorizationFailed();
+                    SwitchStateChanged -= SwitchLoginUserControl_SwitchStateChanged;
                     break;
 
                 // NotStarted and Downloaded leave the panel unchanged.
@@ -181,7 +182,7 @@ namespace Telvonex.NVR.Componets
             {
                 CredentialErrorTextBlock.Visibility = Visibility.Hidden;
                 // Subscribe before the call so that state changes raised during authorization
-                // reach this panel. The handler is removed only on Completed or Error.
+                // reach this panel. The handler is removed only on Completed, Error or Failed.
                 SwitchStateChanged += SwitchLoginUserControl_SwitchStateChanged;
                 SwitchToken = await switchAuthorization.AuthorizeSwitch(GetUserName.Text, SecurePassword());
             }
@@ -200,7 +201,10 @@ namespace Telvonex.NVR.Componets
             {
                 // Enter in the password box acts as a click on LoginBtn. Handled stops the key
                 // from going further.
-                LoginBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                if (LoginBtn.IsEnabled)
+                {
+                    LoginBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                }
                 e.Handled = true;
                 SwitchLoginPopUp.Focus();
             }
