@@ -90,7 +90,8 @@ namespace Telvonex.NVR.Componets
             if (NetworkUtils.IsInternetAvailable)
                 _latestPublishedSwitchInfo = await SwitchPubToolApiService.GetPublishedSwitchInfoFromApi();
 
-            SwitchVersionAvailable.Text = $"{translation._switch.newVersion}{_latestPublishedSwitchInfo.Version}";
+            if (_latestPublishedSwitchInfo != null)
+                Dispatcher.Invoke(() => SwitchVersionAvailable.Text = $"{translation._switch.newVersion}{_latestPublishedSwitchInfo.Version}");
         }
         public string LoadLastKnownSwitchIP()
         {
@@ -462,7 +463,7 @@ namespace Telvonex.NVR.Componets
 
         private void SwitchWebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            var firmwareHash = GetChecksum(GetSwitchBin);
+            var firmwareHash = e.Error == null && !e.Cancelled ? GetChecksum(GetSwitchBin) : null;
             OpenSwitchInterfaceButton.Visibility = Visibility.Visible;
             // GetChecksum returns lowercase hex with no dashes. The case-insensitive compare
             // accepts a published hash written in either case.
@@ -515,13 +516,13 @@ namespace Telvonex.NVR.Componets
             SwClient.Dispose();
         }
 
-        private async void SwitchInstallerWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void SwitchInstallerWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
                 Dispatcher.Invoke(() => StartedInstallationUI());
                 // The install uses the token obtained by the login popup.
-                await SwitchInstallUtils.SwitchInstallHandler(SwitchLoginUserControl.SwitchToken);
+                SwitchInstallUtils.SwitchInstallHandler(SwitchLoginUserControl.SwitchToken).GetAwaiter().GetResult();
                 Dispatcher.Invoke(async () =>
                 {
                     // The reboot is requested only when the install handler did not report a
@@ -537,7 +538,7 @@ namespace Telvonex.NVR.Componets
                         SwitchVersionAvailable.Text = translation.switchUpdate.restarting;
                         await SwitchInstallUtils.SwitchRebootHandler(SwitchLoginUserControl.SwitchToken);
                     }
-                });
+                }).GetAwaiter().GetResult();
             }
             catch
             {
@@ -561,9 +562,8 @@ namespace Telvonex.NVR.Componets
                     return;
                 });
 
-                // Detaching Switchworker_DoWork matters because SwitchDownloadButton_Click
-                // attaches it on every download click. Without this, a later run would invoke the
-                // handler twice.
+                // Switchworker_DoWork is detached here. SwitchDownloadButton_Click attaches it
+                // again before the next download.
                 switchInstallerWorker.Dispose();
                 switchworker.Dispose();
                 switchworker.DoWork -= Switchworker_DoWork;
@@ -775,6 +775,7 @@ namespace Telvonex.NVR.Componets
             catch
             {
                 DeterminedProtocol = await DetermineProtocol.DetermineProtocolAsync();
+                SwitchUrl = DeterminedProtocol + LastKnownSwitchIP;
                 try
                 {
                     if (NetworkUtils.CheckForConnection(LastKnownSwitchIP) && DeterminedProtocol != null)
@@ -831,10 +832,14 @@ namespace Telvonex.NVR.Componets
             }
             else
             {
-                // Each click adds the handler again. It is removed only after a successful install
-                // completes.
-                switchworker.DoWork += Switchworker_DoWork;
-                switchworker.RunWorkerAsync();
+                // The handler is detached before it is added, so it is attached only once. A click
+                // while the worker is busy is ignored.
+                if (!switchworker.IsBusy)
+                {
+                    switchworker.DoWork -= Switchworker_DoWork;
+                    switchworker.DoWork += Switchworker_DoWork;
+                    switchworker.RunWorkerAsync();
+                }
             }
         }
 
