@@ -47,19 +47,19 @@ namespace ZalroRia
             Application.Current.Dispatcher.Invoke(() =>
             {
                 // MessageBoxButton values are OK 0, OKCancel 1, YesNoCancel 3 and YesNo 4.
-                // YesNoCancel lacks the 4 bit, so it fails the YesNo tests and passes the OKCancel
-                // ones.
+                // YesNoCancel lacks the 4 bit, so it is matched by value to show Yes and No.
+                bool showYesNo = buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel;
                 CustomMessageBoxWindow messageBox = new CustomMessageBoxWindow(caption, iconType)
                 {
                     Message = message,
-                    ShowYesButton = (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo,
-                    ShowNoButton = (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo,
-                    ShowOkButton = (buttons & MessageBoxButton.OK) == 0 && !((buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo),
-                    ShowOKCancelButton = (buttons & MessageBoxButton.OKCancel) == MessageBoxButton.OKCancel && !((buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo)
+                    ShowYesButton = showYesNo,
+                    ShowNoButton = showYesNo,
+                    ShowOkButton = (buttons & MessageBoxButton.OK) == 0 && !showYesNo,
+                    ShowOKCancelButton = (buttons & MessageBoxButton.OKCancel) == MessageBoxButton.OKCancel && !showYesNo
                 };
 
                 // Adjust button focus
-                if ((buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo)
+                if (showYesNo)
                 {
                     // No is the Enter default unless isYesButtonDefault is set.
                     messageBox.YesButton.IsDefault = isYesButtonDefault;
