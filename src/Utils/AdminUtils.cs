@@ -61,11 +61,26 @@ namespace ZalroRia.Utils
             // during the UAC handshake.
             try
             {
-                // Exceptions thrown inside this thread, including a denied UAC prompt, are not
-                // caught by the surrounding try.
+                // A denied UAC prompt is handled inside this thread, since the surrounding try
+                // does not see exceptions thrown here.
                 var launchThread = new Thread(() =>
                 {
-                    System.Diagnostics.Process.Start(startInfo);
+                    try
+                    {
+                        System.Diagnostics.Process.Start(startInfo);
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        System.Windows.Application.Current.Dispatcher.Invoke(() => UIManager.MessageBox(
+                            "Administrator access was denied. The application will continue without elevated privileges.",
+                            translation.Common.Information,
+                            MessageBoxButton.OK,
+                            ZalroRia.Controls.CustomMessageBoxWindow.MessageBoxIcon.Information));
+                        return;
+                    }
+
+                    // Shut down the current instance on the UI thread.
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
                 });
                 launchThread.Start();
             }
@@ -77,9 +92,6 @@ namespace ZalroRia.Utils
                     MessageBoxButton.OK,
                     ZalroRia.Controls.CustomMessageBoxWindow.MessageBoxIcon.Information);
             }
-
-            // Shut down the current instance on the UI thread.
-            System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
         }
 
         /// <summary>
