@@ -291,6 +291,9 @@ namespace ZalroRia.Utils
                 catch (Exception ex)
                 {
                     LogToEventViewer($"[Rotate Log Error] {ex.Message}", EventLogEntryType.Error);
+
+                    // Reopen the current log file so logging can continue
+                    InitializeLogWriter();
                 }
             }
         }
