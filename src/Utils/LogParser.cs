@@ -24,7 +24,7 @@ public static class LogParser
     public static List<Mismatch> ExtractMismatches(string? log)
     {
         // Convert first!
-        log = ConvertUnknownToEmpty(log);
+        log = ConvertUnknownToEmpty(log) ?? string.Empty;
 
         var results = new List<Mismatch>();
 
