@@ -14,7 +14,7 @@ namespace ZalroRia.Utils
     public static class Logger
     {
         private static readonly Translations translation = AppInfo.Translation;
-        private static readonly string logFilePath = "C:\\log.txt";
+        private static readonly string logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "log.txt");
 
         public static void Log(string message)
         {
