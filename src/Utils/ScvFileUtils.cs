@@ -13,13 +13,16 @@ public static class ScvFileUtils
     internal static List<Mismatch> LoadMismatchesFromLog()
     {
         // The detected version picks both the log folder and the parser. With no detected version,
-        // a log may still be found, but the parse returns an empty list.
+        // the version whose folder holds the found log picks the parser.
         ScvVersionConfig? scvConfig = ScvVersionManager.DetectInstalledVersion();
 
         string? logPath = GetLatestScvLogFile(scvConfig);
 
         if (!string.IsNullOrEmpty(logPath) && File.Exists(logPath))
         {
+            scvConfig ??= ScvVersionDictionary.KnownVersions.Values.FirstOrDefault(c =>
+                Directory.Exists(c.OutputDirectory) &&
+                new DirectoryInfo(c.OutputDirectory).GetFiles(c.LogFilePattern).Any(f => f.FullName == logPath));
             string log = File.ReadAllText(logPath);
             return ScvLogParser.ExtractMismatches(log, scvConfig);
         }
