@@ -284,6 +284,7 @@ public class AutoUpdateViewModel : INotifyPropertyChanged
             TrackEvent("ArtInstalledSuccessfully",
                 new TelemetryProperties{{TelemetryProperty.ArtInstalledVersion, installedVersion?.ToString() ?? "unknown"},
                 { TelemetryProperty.ArtUpdatedTo, latestVersion.VersionNumber.ToString()}, {TelemetryProperty.ElapsedTime, installStopwatch.Elapsed.ToString("c")  }});
+            SetState(UpdateState.Success);
         }
         catch (UnauthorizedAccessException ex)
         {
