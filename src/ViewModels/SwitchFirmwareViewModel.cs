@@ -479,10 +479,11 @@ namespace ZalroRia.ViewModels
                 SetFirmwareUpdateState(FirmwareUpdateState.Rebooting);
                 return;
             }
-            // Installing and Error are not overwritten by switch state events. Rebooting is held
-            // only while the monitor reports a reboot; after that the state falls back to one
+            // Installing and Downloading are not overwritten by switch state events; their tasks
+            // set the outcome. Rebooting is held only while the monitor reports a reboot, and
+            // Error is left on the next switch event; after that the state falls back to one
             // derived from DownloadProgress.
-            if (UpdateState is FirmwareUpdateState.Installing or FirmwareUpdateState.Error)
+            if (UpdateState is FirmwareUpdateState.Installing or FirmwareUpdateState.Downloading)
                 return;
             // DownloadProgress is on a 0–100 scale. For example, 42.5 gives Downloading, exactly
             // 100 gives DownloadCompleted, and 0 gives Idle. A finished download is never cleaned
@@ -764,6 +765,7 @@ namespace ZalroRia.ViewModels
                 UIManager.MessageBox(
                     $"{translation.UpdateControls.InstallationFailed}: Downloaded firmware file is missing.",
                     translation.Common.Error);
+                DownloadProgress = 0;
                 SetFirmwareUpdateState(FirmwareUpdateState.Error);
                 Log.Error($"Firmware installation aborted. Detail: Downloaded firmware file is missing. Path: {DownloadedFirmwarePath}");
                 return;
@@ -877,7 +879,8 @@ namespace ZalroRia.ViewModels
                 AvailableFirmwareText = translation.UpdateControls.NoInternet;
                 return false;
             }
-            if (string.IsNullOrEmpty(RemoteFirmwareVersion))
+            if (string.IsNullOrEmpty(RemoteFirmwareVersion)
+                || RemoteFirmwareVersion == translation.SwitchDashBoard.NotAvailable)
             {
                 AvailableFirmwareText = translation.UpdateControls.InfoNotAvailable;
                 return false;
