@@ -75,13 +75,15 @@ namespace ZalroRia.Wizard.FinishTasks
                     // Start throws Win32Exception when the shell cannot be launched, which is
                     // handled below.
                     process.Start();
+                    var errorTask = process.StandardError.ReadToEndAsync();
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
                     if (process.ExitCode != 0)
                     {
-                        // Standard error is read only after a nonzero exit, and its text is shown
-                        // to the user.
-                        string error = process.StandardError.ReadToEnd();
+                        // Standard error is collected while the command runs, and after a nonzero
+                        // exit its text is shown to the user.
+                        string error = errorTask.Result;
                         UIManager.MessageBox("Command execution failed with error: " + error, translation.Common.Error, MessageBoxButton.OK, CustomMessageBoxWindow.MessageBoxIcon.Error);
                         return false;
                     }
