@@ -221,14 +221,9 @@ namespace ZalroRia.Wizard.FinishTasks
                 {
                     using (nic)
                     {
-                        // WMI's EnableDHCP is used here only on its return code: any value other
-                        // than 0 fails the method.
-                        var value = Convert.ToUInt32(nic.InvokeMethod("EnableDHCP", null));
-                        if (value != 0)
-                        {
-                            UIManager.MessageBox($"Error disabling DHCP, return value: {value}", translation.Common.Error, icon: MessageBoxIcon.Error);
-                            return false;
-                        }
+                        // EnableStatic, called after this, turns DHCP off on its own; the adapter
+                        // is only re-read here, and a WMI error fails the method.
+                        nic.Get();
                     }
                 }
             }
