@@ -197,9 +197,9 @@ public partial class DateAndTimePage : System.Windows.Controls.Page, IValidatabl
         DateBorder.IsEnabled = !isAutomatic;
         TimePicker.IsEnabled = !isAutomatic;
 
-        // Only the time mode is compared with its initial value here, so switching modes back and
-        // forth can clear changes made earlier.
-        _isContentChangedLocal = isAutomatic != _initialTimeMode;
+        // A time mode that differs from its initial value marks the content as changed. Changes
+        // made earlier are kept when switching modes back and forth.
+        _isContentChangedLocal |= isAutomatic != _initialTimeMode;
         ValidateNtpInput(NtpServerTextBox);
     }
 
