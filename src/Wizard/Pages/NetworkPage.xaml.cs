@@ -390,6 +390,7 @@ namespace ZalroRia.Wizard.Pages
         /// <param name="existingNetworkData">NetworkSettings object containing network settings data to be loaded into the UI.</param>
         private void LoadDataFromWizardData(NetworkSettings existingNetworkData)
         {
+            _currentNetworkInterface = GetNetworkInterfaceByName(existingNetworkData.NicName);
             IpAddressTextBox.Text = existingNetworkData.IpAddress;
             SubnetMaskTextBox.Text = existingNetworkData.SubnetMask;
             DefaultGatewayTextBox.Text = existingNetworkData.DefaultGateway;
@@ -573,10 +574,9 @@ namespace ZalroRia.Wizard.Pages
             }
 
             // If DHCP for IP is enabled and DNS primary is valid
-            if (_isDhcpEnabled && _isDns1Valid)
+            if (_isDhcpEnabled && _isDns1Valid && (_isDns2Valid || string.IsNullOrWhiteSpace(SecondaryDnsTextBox.Text)))
             {
-                // DHCP with a valid primary DNS passes. The secondary DNS is not consulted in any
-                // branch.
+                // DHCP with a valid primary DNS passes when the secondary DNS is empty or valid.
                 return true;
             }
 
@@ -1034,7 +1034,7 @@ namespace ZalroRia.Wizard.Pages
             // Saved data is looked up by the adapter's name. A saved entry takes precedence over
             // the snapshot from LoadNetworkSettings.
             NetworkSettings networkData = _wizardData.NetworkSettingsList
-                .FirstOrDefault(ns => ns.NicName == _currentNetworkInterface.Name);
+                .FirstOrDefault(ns => ns.NicName == _currentNetworkInterface?.Name);
 
             if (networkData != null)
             {
@@ -1057,7 +1057,7 @@ namespace ZalroRia.Wizard.Pages
         private void LoadDNSPanelData()
         {
             NetworkSettings networkData = _wizardData.NetworkSettingsList
-                .FirstOrDefault(ns => ns.NicName == _currentNetworkInterface.Name);
+                .FirstOrDefault(ns => ns.NicName == _currentNetworkInterface?.Name);
 
             if (networkData != null)
             {
