@@ -229,12 +229,17 @@ namespace ZalroRia.Wizard
 
                 stopwatch.Stop();
 
+                var updatedTasks = new HashSet<IWizardTask>();
                 foreach (var result in taskResults)
                 {
-                    // Results are matched by the TaskType string. When several tasks share a type,
-                    // the first one in ElevatedTasks receives every matching result.
-                    var task = ElevatedTasks.FirstOrDefault(t => t.TaskType == result.TaskType);
-                    task?.UpdateState(result.State);
+                    // Results are matched by the TaskType string, in order. When several tasks share
+                    // a type, each result goes to the next task of that type not yet updated.
+                    var task = ElevatedTasks.FirstOrDefault(t => t.TaskType == result.TaskType && !updatedTasks.Contains(t));
+                    if (task != null)
+                    {
+                        updatedTasks.Add(task);
+                        task.UpdateState(result.State);
+                    }
                 }
 
                 TaskResultsReceived?.Invoke(taskResults);
