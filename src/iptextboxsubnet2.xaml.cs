@@ -188,11 +188,11 @@ namespace ZalroRia
         {
             if (!_suppressAddressUpdate)
             {
-                //here is the output of control
-                subnetContent = Address;
                 // Setting Address runs AddressChanged, which writes the parts back with the flag
                 // set, so that pass does not publish again.
                 Address = $"{FirstSegment.Text}.{SecondSegment.Text}.{ThirdSegment.Text}.{LastSegment.Text}";
+                //here is the output of control
+                subnetContent = Address;
             }
 
             Window window;
@@ -323,7 +323,7 @@ namespace ZalroRia
                     };
                     getNumber = num;
                     getNumberBool255 = true;
-                    IPTextbox.getNumberBool255 = false;
+                    ErrorPopUpIP.errorSubnetBindingText = num.ToString();
                     window.ShowDialog();
 
 
