@@ -54,13 +54,12 @@ namespace ZalroRia
                 // Set before the segments are written so that their TextChanged handlers do not
                 // rewrite Address from a half-updated set.
                 ipTextboxDNS._suppressAddressUpdate = true;
-                int index = 0;
-                // Expects at most four dot-separated parts, because a fifth would index past
-                // _segments. With fewer parts, the remaining segments keep their text.
-                foreach (string segmentValue in address.Split('.'))
+                // Parts beyond the fourth are ignored. With fewer parts, the remaining segments
+                // are cleared.
+                var segmentValues = address.Split('.');
+                for (int index = 0; index < ipTextboxDNS._segments.Count; index++)
                 {
-                    ipTextboxDNS._segments[index].Text = segmentValue;
-                    index++;
+                    ipTextboxDNS._segments[index].Text = index < segmentValues.Length ? segmentValues[index] : string.Empty;
                 }
                 ipTextboxDNS._suppressAddressUpdate = false;
             }

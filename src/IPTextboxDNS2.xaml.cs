@@ -78,11 +78,10 @@ namespace ZalroRia
             if (e.NewValue is string address && ipTextbox != null)
             {
                 ipTextbox._suppressAddressUpdate = true;
-                var addressIndex = 0;
-                foreach (var digit in address.Split('.'))
+                var digits = address.Split('.');
+                for (var addressIndex = 0; addressIndex < ipTextbox._segments.Count; addressIndex++)
                 {
-                    ipTextbox._segments[addressIndex].Text = digit;
-                    addressIndex++;
+                    ipTextbox._segments[addressIndex].Text = addressIndex < digits.Length ? digits[addressIndex] : string.Empty;
                 }
                 ipTextbox._suppressAddressUpdate = false;
             }

@@ -88,7 +88,7 @@ namespace ZalroRia
             var me = dependencyObject as IPTextboxSubnet;
 
             // An address with fewer than four dot-separated parts fills only the leading boxes;
-            // the remaining boxes keep their old text.
+            // the remaining boxes are cleared, and parts beyond the fourth are ignored.
             if (e.NewValue is string newAddress && me != null)
             {
                 // Each Text assignment below raises TextChanged; the flag stops that handler from
@@ -96,11 +96,10 @@ namespace ZalroRia
                 me._suppressAddressUpdate = true;
 
                 // Update the segments with the new address, using the ordering-dependent list of textboxes.
-                int segment = 0;
-                foreach (var octet in newAddress.Split('.'))
+                var octets = newAddress.Split('.');
+                for (int segment = 0; segment < me._segments.Count; segment++)
                 {
-                    me._segments[segment].Text = octet;
-                    segment++;
+                    me._segments[segment].Text = segment < octets.Length ? octets[segment] : string.Empty;
                 }
                 me._suppressAddressUpdate = false;
             }

@@ -88,15 +88,14 @@ namespace ZalroRia
                 // The flag stops TextChanged, raised by the writes below, from rebuilding Address
                 // while it is still being split.
                 control._suppressAddressUpdate = true;
-                int i = 0;
+                var parts = newValue.Split('.');
 
-                foreach (var s in newValue.Split('.'))
+                for (int i = 0; i < control._segments.Count; i++)
                 {
-                    // Each dot-separated part goes into the segment at the same index, so the
-                    // value must have at most four parts or the list index throws; with fewer
-                    // parts, the remaining segments keep their old text.
-                    control._segments[i].Text = s;
-                    i++;
+                    // Each dot-separated part goes into the segment at the same index; parts
+                    // beyond the fourth are ignored, and with fewer parts the remaining segments
+                    // are cleared.
+                    control._segments[i].Text = i < parts.Length ? parts[i] : string.Empty;
                 }
 
                 control._suppressAddressUpdate = false;
