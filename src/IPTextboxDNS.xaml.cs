@@ -147,11 +147,11 @@ namespace ZalroRia
             if (!_suppressAddressUpdate)
             {
 
-                dnsContent = Address;
                 // Writing Address calls AddressChanged, which writes the segments back under
                 // _suppressAddressUpdate. The flag stops those nested TextChanged calls from
                 // writing Address again.
                 Address = String.Format("{0}.{1}.{2}.{3}", FirstSegment.Text, SecondSegment.Text, ThirdSegment.Text, LastSegment.Text);
+                dnsContent = Address;
             }
             int value;
 

@@ -165,15 +165,15 @@ namespace ZalroRia
         }
 
         /// <summary>
-        /// Stores the previous Address in dns2Content and then rebuilds it, e.g. boxes "10", "",
-        /// "", "" give "10...".
+        /// Rebuilds the Address and stores it in dns2Content, e.g. boxes "10", "", "", "" give
+        /// "10...".
         /// </summary>
         public void TextBoxBase_OnTextChanged(object sender, TextChangedEventArgs e)
         {
             if (!_suppressAddressUpdate)
             {
-                dns2Content = Address;
                 Address = $"{FirstSegment.Text}.{SecondSegment.Text}.{ThirdSegment.Text}.{LastSegment.Text}";
+                dns2Content = Address;
             }
 
             //Text change event Securities and limitation prevention below!

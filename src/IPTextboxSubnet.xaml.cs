@@ -235,10 +235,10 @@ namespace ZalroRia
         {
             if (!this._suppressAddressUpdate)
             {
-                // subnetContent receives the Address value from before this edit.
-                subnetContent = Address;
                 this.Address = String.Format("{0}.{1}.{2}.{3}", FirstSegment.Text,
                 SecondSegment.Text, ThirdSegment.Text, LastSegment.Text);
+                // subnetContent receives the Address value rebuilt from this edit.
+                subnetContent = Address;
             }
 
 
@@ -368,7 +368,7 @@ namespace ZalroRia
                 };
                     getNumber = i;
                     getNumberBool255 = true;
-                    IPTextbox.getNumberBool255 = false;
+                    ErrorPopUpIP.errorSubnetBindingText = i.ToString();
                     MessageBoxPopUp.ShowDialog();
 
                     LastSegment.Text = LastSegment.Text = "255";

@@ -194,16 +194,16 @@ namespace ZalroRia
         }
 
         /// <summary>
-        /// ipContent keeps the Address from before this edit. Empty segments still produce their
+        /// ipContent takes the Address rebuilt from this edit. Empty segments still produce their
         /// dots, for example "192..1.".
         /// </summary>
         public void TextBoxBase_OnTextChanged(object sender, TextChangedEventArgs e)
         {
             if (_suppressAddressUpdate == false)
             {
-                ipContent = Address;
                 Address =
                     $"{FirstSegment.Text}.{SecondSegment.Text}.{ThirdSegment.Text}.{LastSegment.Text}";              
+                ipContent = Address;
             }
             // TryParse fails on empty text, so an empty segment is never checked.
             if (int.TryParse(FirstSegment.Text, out var firstSegmentNumber) == true)
