@@ -45,20 +45,20 @@ namespace ZalroRia.Utils
             // returns, from any thread.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                // YesNoCancel lacks the 4 bit of YesNo, so it is matched by value to show Yes and No.
+                bool showYesNo = buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel;
                 var messageBox = new Controls.CustomMessageBoxWindow(caption, iconType)
                 {
                     Message = message,
                     Topmost = isTopmost,
-                    ShowYesButton = (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo,
-                    ShowNoButton = (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo,
-                    ShowOkButton = (buttons & MessageBoxButton.OK) == MessageBoxButton.OK && !(
-                           (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo),
-                    ShowOKCancelButton = (buttons & MessageBoxButton.OKCancel) == MessageBoxButton.OKCancel && !(
-                           (buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo)
+                    ShowYesButton = showYesNo,
+                    ShowNoButton = showYesNo,
+                    ShowOkButton = (buttons & MessageBoxButton.OK) == MessageBoxButton.OK && !showYesNo,
+                    ShowOKCancelButton = (buttons & MessageBoxButton.OKCancel) == MessageBoxButton.OKCancel && !showYesNo
                 };
 
                 // Default button assignment
-                if ((buttons & MessageBoxButton.YesNo) == MessageBoxButton.YesNo)
+                if (showYesNo)
                 {
                     // Only one of Yes and No is ever the default, so Enter picks No unless
                     // isYesButtonDefault is set.
