@@ -49,6 +49,47 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task ABatchTakenWhileOfflineStaysQueuedUntilItCanBeSent()
+    {
+        var permission = new FakePermission();
+        var connectivity = new FakeConnectivity { IsInternetAvailable = false };
+        var manager = new TelemetryRecordManager(permission);
+        var instance = new TelemetryInstance(new Context());
+        var transmission = new TelemetryTransmissionService(permission, manager,
+            new Lazy<ITelemetryProcessing>(() => throw new InvalidOperationException("not used")),
+            instance, () => new Dictionary<string, string>(), connectivity);
+        await manager.SetTelemetryRecord(manager.CreateTelemetryRecord(TelemetryCategory.App, "Started"));
+
+        await transmission.SendBatchAsync(10, isFlush: true, CancellationToken.None);
+        Assert.True(manager.HasPendingTelemetry);
+
+        connectivity.IsInternetAvailable = true;
+        await transmission.SendBatchAsync(10, isFlush: true, CancellationToken.None);
+        Assert.Contains(File.ReadAllLines(instance.FilePath), l => l.Contains("\tEvent\t") && l.Contains("Started"));
+        Assert.False(manager.HasPendingTelemetry);
+    }
+
+    [Fact]
+    public async Task ProcessingStartsAgainAfterAStop()
+    {
+        var permission = new FakePermission();
+        var connectivity = new FakeConnectivity();
+        var manager = new TelemetryRecordManager(permission);
+        TelemetryProcessing? processing = null;
+        var lazyProcessing = new Lazy<ITelemetryProcessing>(() => processing!);
+        var transmission = new TelemetryTransmissionService(permission, manager, lazyProcessing,
+            new TelemetryInstance(new Context()), () => new Dictionary<string, string>(), connectivity);
+        processing = new TelemetryProcessing(permission, manager, transmission,
+            new UserInteractionHandler(manager, lazyProcessing, connectivity));
+
+        processing.StartProcessing();
+        await processing.StopProcessingAsync();
+
+        Assert.Null(Record.Exception(processing.StartProcessing));
+        await processing.StopProcessingAsync();
+    }
+
+    [Fact]
     public void UiClicksAreRecordedAsInteractionsAndBlankOnesDropped()
     {
         var manager = new TelemetryRecordManager(new FakePermission());
