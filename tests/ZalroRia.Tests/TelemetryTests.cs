@@ -70,6 +70,21 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task ARecordDroppedInASpikeIsQueuedAgainWhenItRecurs()
+    {
+        var manager = new TelemetryRecordManager(new FakePermission());
+        for (int i = 0; i < 25; i++)
+            await manager.SetTelemetryRecord(manager.CreateTelemetryRecord(TelemetryCategory.App, $"Opened{i}"), limitBypass: true);
+        // The 21st record inside the window is a spike, which keeps only the 20 oldest queued records.
+        for (int i = 0; i < 21; i++)
+            await manager.SetTelemetryRecord(manager.CreateTelemetryRecord(TelemetryCategory.App, $"Burst{i}"));
+        Assert.DoesNotContain(manager.TelemetryQueue, r => r.Label == "Opened24");
+
+        await manager.SetTelemetryRecord(manager.CreateTelemetryRecord(TelemetryCategory.App, "Opened24"), limitBypass: true);
+        Assert.Contains(manager.TelemetryQueue, r => r.Label == "Opened24");
+    }
+
+    [Fact]
     public async Task ProcessingStartsAgainAfterAStop()
     {
         var permission = new FakePermission();
