@@ -188,13 +188,13 @@ namespace ZalroRia
                     a.ShowDialog();
                     // Setting Text here raises TextChanged again inside this call, so a nested
                     // pass runs on the corrected value before the lines below.
-                    FirstSegment.Text = FirstSegment.Text = "223";
+                    FirstSegment.Text = "223";
                     FirstSegment.SelectionStart = 0;
                     FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     // A zero first part ends as "1" rather than "223".
                     if (value < 1)
                     {
-                        FirstSegment.Text = FirstSegment.Text = "1";
+                        FirstSegment.Text = "1";
                         FirstSegment.SelectionStart = 0;
                         FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     }
@@ -228,7 +228,7 @@ namespace ZalroRia
                     ErrorPopUpIP.errorBindingText = valueTwo.ToString();
                     getNumberBool255 = true;
                     a.ShowDialog();
-                    SecondSegment.Text = SecondSegment.Text = "255";
+                    SecondSegment.Text = "255";
                     SecondSegment.SelectionStart = 0;
                     SecondSegment.SelectionLength = SecondSegment.Text.Length;
                 }
@@ -259,7 +259,7 @@ namespace ZalroRia
                     ErrorPopUpIP.errorBindingText = valueThree.ToString();
                     getNumberBool255 = true;
                     a.ShowDialog();
-                    ThirdSegment.Text = ThirdSegment.Text = "255";
+                    ThirdSegment.Text = "255";
                     ThirdSegment.SelectionStart = 0;
                     ThirdSegment.SelectionLength = ThirdSegment.Text.Length;
 
@@ -291,7 +291,7 @@ namespace ZalroRia
                     ErrorPopUpIP.errorBindingText = valueFour.ToString();
                     getNumberBool255 = true;
                     a.ShowDialog();
-                    LastSegment.Text = LastSegment.Text = "255";
+                    LastSegment.Text = "255";
                     LastSegment.SelectionStart = 0;
                     LastSegment.SelectionLength = LastSegment.Text.Length;
                 }

@@ -214,13 +214,13 @@ namespace ZalroRia
                     // Rewriting the text raises TextChanged again. The replacement passes the
                     // check, so no second popup appears. The text is selected so the next digit
                     // overwrites it.
-                    FirstSegment.Text = FirstSegment.Text = "223";
+                    FirstSegment.Text = "223";
                     FirstSegment.SelectionStart = 0;
                     FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     // Overrides the "223" just written, e.g. 0 becomes "1".
                     if (tempNumber < 1)
                     {
-                        FirstSegment.Text = FirstSegment.Text = "1";
+                        FirstSegment.Text = "1";
                         FirstSegment.SelectionStart = 0;
                         FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     }
@@ -257,7 +257,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     window.ShowDialog();
 
-                    SecondSegment.Text = SecondSegment.Text = "255";
+                    SecondSegment.Text = "255";
                     SecondSegment.SelectionStart = 0;
                     SecondSegment.SelectionLength = SecondSegment.Text.Length;
                 }
@@ -289,7 +289,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     window.ShowDialog();
 
-                    ThirdSegment.Text = ThirdSegment.Text = "255";
+                    ThirdSegment.Text = "255";
                     ThirdSegment.SelectionStart = 0;
                     ThirdSegment.SelectionLength = ThirdSegment.Text.Length;
                 }
@@ -321,7 +321,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     window.ShowDialog();
 
-                    LastSegment.Text = LastSegment.Text = "255";
+                    LastSegment.Text = "255";
                     LastSegment.SelectionStart = 0;
                     LastSegment.SelectionLength = LastSegment.Text.Length;
                 }

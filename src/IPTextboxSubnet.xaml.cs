@@ -278,7 +278,7 @@ namespace ZalroRia
                     // Assigning "255" raises TextChanged again, and that nested pass rebuilds
                     // Address with the clamped value. Selecting all afterwards lets the next digit
                     // typed replace it.
-                    FirstSegment.Text = FirstSegment.Text = "255";
+                    FirstSegment.Text = "255";
                     FirstSegment.SelectionStart = 0;
                     FirstSegment.SelectionLength = FirstSegment.Text.Length;
                 }
@@ -309,7 +309,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     MessageBoxPopUp.ShowDialog();
                     
-                    SecondSegment.Text = SecondSegment.Text = "255";
+                    SecondSegment.Text = "255";
                     SecondSegment.SelectionStart = 0;
                     SecondSegment.SelectionLength = SecondSegment.Text.Length;
                 }
@@ -340,7 +340,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     MessageBoxPopUp.ShowDialog();
 
-                    ThirdSegment.Text = ThirdSegment.Text = "255";
+                    ThirdSegment.Text = "255";
                     ThirdSegment.SelectionStart = 0;
                     ThirdSegment.SelectionLength = ThirdSegment.Text.Length;
                 }
@@ -371,7 +371,7 @@ namespace ZalroRia
                     ErrorPopUpIP.errorSubnetBindingText = i.ToString();
                     MessageBoxPopUp.ShowDialog();
 
-                    LastSegment.Text = LastSegment.Text = "255";
+                    LastSegment.Text = "255";
                     LastSegment.SelectionStart = 0;
                     LastSegment.SelectionLength = LastSegment.Text.Length;
                 }

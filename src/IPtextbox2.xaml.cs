@@ -235,12 +235,12 @@ namespace ZalroRia
                     // A value that is too high becomes 223 and a value below 1 becomes 1, so "224"
                     // gives 223 and "0" gives 1. Selecting everything lets the next digit
                     // overwrite it.
-                    FirstSegment.Text = FirstSegment.Text = "223";
+                    FirstSegment.Text = "223";
                     FirstSegment.SelectionStart = 0;
                     FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     if(firstSegmentNumber < 1)
                     {
-                        FirstSegment.Text = FirstSegment.Text = "1";
+                        FirstSegment.Text = "1";
                         FirstSegment.SelectionStart = 0;
                         FirstSegment.SelectionLength = FirstSegment.Text.Length;
                     }
@@ -271,7 +271,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     popup.ShowDialog();
                                   
-                    SecondSegment.Text = SecondSegment.Text = "255";
+                    SecondSegment.Text = "255";
                     SecondSegment.SelectionStart = 0;
                     SecondSegment.SelectionLength = SecondSegment.Text.Length;
                 }
@@ -297,7 +297,7 @@ namespace ZalroRia
                     ErrorPopUpIP.errorBindingText = thirdSegmentNumber.ToString();
                     getNumberBool255 = true;
                     popup.ShowDialog();
-                    ThirdSegment.Text = ThirdSegment.Text = "255";
+                    ThirdSegment.Text = "255";
                     ThirdSegment.SelectionStart = 0;
                     ThirdSegment.SelectionLength = ThirdSegment.Text.Length;
                 }
@@ -324,7 +324,7 @@ namespace ZalroRia
                     getNumberBool255 = true;
                     IPTextboxSubnet.getNumberBool255 = false;
                     popup.ShowDialog();
-                    LastSegment.Text = LastSegment.Text = "255";
+                    LastSegment.Text = "255";
                     LastSegment.SelectionStart = 0;
                     LastSegment.SelectionLength = LastSegment.Text.Length;
                 }

@@ -227,7 +227,7 @@ namespace ZalroRia
 
                     // Writing "255" raises TextChanged again; "255" matches the pattern, so no
                     // second popup appears.
-                    FirstSegment.Text = FirstSegment.Text = "255";
+                    FirstSegment.Text = "255";
                     // The whole value is selected so the next digit replaces it.
                     FirstSegment.SelectionStart = 0;
                     FirstSegment.SelectionLength = FirstSegment.Text.Length;
@@ -261,7 +261,7 @@ namespace ZalroRia
 
 
 
-                    SecondSegment.Text = SecondSegment.Text = "255";
+                    SecondSegment.Text = "255";
                     SecondSegment.SelectionStart = 0;
                     SecondSegment.SelectionLength = SecondSegment.Text.Length;
                 }
@@ -294,7 +294,7 @@ namespace ZalroRia
 
 
 
-                    ThirdSegment.Text = ThirdSegment.Text = "255";
+                    ThirdSegment.Text = "255";
                     ThirdSegment.SelectionStart = 0;
                     ThirdSegment.SelectionLength = ThirdSegment.Text.Length;
                 }
@@ -327,7 +327,7 @@ namespace ZalroRia
 
 
 
-                    LastSegment.Text = LastSegment.Text = "255";
+                    LastSegment.Text = "255";
                     LastSegment.SelectionStart = 0;
                     LastSegment.SelectionLength = LastSegment.Text.Length;
                 }

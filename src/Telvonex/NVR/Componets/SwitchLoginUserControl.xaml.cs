@@ -75,7 +75,7 @@ namespace Telvonex.NVR.Componets
             LoginNotNowBtn.IsEnabled = true;
             // Replaces the wrongCredentials text with loginError for this and later Error
             // displays.
-            CredentialErrorTextBlock.Text = CredentialErrorTextBlock.Text = translation.login.loginError;
+            CredentialErrorTextBlock.Text = translation.login.loginError;
         }
         public System.Security.SecureString SecurePassword()
         {
@@ -175,7 +175,7 @@ namespace Telvonex.NVR.Componets
             if (string.IsNullOrEmpty(userLogin.Text) || string.IsNullOrEmpty(passLogin.Password))
             {
                 CredentialErrorTextBlock.Visibility = Visibility.Visible;
-                CredentialErrorTextBlock.Text = CredentialErrorTextBlock.Text = translation.login.wrongCredentials;
+                CredentialErrorTextBlock.Text = translation.login.wrongCredentials;
                 LogInIndicatior.Visibility = Visibility.Hidden;
             }
             else
