@@ -39,7 +39,7 @@ namespace ZalroRia.SwitchUtils.ApiCommands
     /// <summary>
     /// The port number 27 is part of the fixed path.
     /// </summary>
-    public const string GetBitrare = @"/api/telvonex_center/poe_switch_ports/27/";
+    public const string GetBitrate = @"/api/telvonex_center/poe_switch_ports/27/";
 
     public const string Logout = @"/api/authentication/user/logout/";
 
