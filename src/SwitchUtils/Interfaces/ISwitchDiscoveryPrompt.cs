@@ -1,22 +1,15 @@
-using System.Net.NetworkInformation;
+using ZalroRia.SwitchUtils.Interfaces;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace ZalroRia.SwitchUtils.Interfaces
 {
-  public interface ISubnetMismatchPrompt
+  public interface ISwitchDiscoveryPrompt
   {
     /// <summary>
-    /// Shown when the switch address is not in the local subnet for the given mask.
+    /// lastKnownIp lets the previously used switch be chosen again.
     /// </summary>
-    Task ShowAsync(string localIp, string mask, string switchIp, CancellationToken ct);
-  }
-
-  public enum SwitchSelectionOutcome
-  {
-    Selected,
-    ContinueSearching,
-    Cancelled,
-    NoSelectionMade
+    Task<SwitchSelectionResult> SelectSwitchIpAsync(
+        string[] ips, string lastKnownIp, CancellationToken ct);
   }
 }

@@ -1,44 +1,16 @@
 using System;
-using System.Windows.Input;
 
 namespace Telvonex.UI.Components.TestAppCore.Commands
 {
-    internal class Command<T> : ICommand
+    /// <summary>
+    /// Command{T} with object as the parameter type. canExecute may be omitted.
+    /// </summary>
+    internal class Command : Command<object>
     {
-        private readonly Action<T> execute;
-        private readonly Func<T, bool> canExecute;
+        /// <inheritdoc cref="Command{T}.Command(System.Action{T},System.Func{T,bool})"/>
+        public Command(Action<object> execute, Func<object,bool> canExecute = null) : base(execute, canExecute) { }
 
-        public Command(Action<T> execute, Func<T, bool> canExecute = null)
-        {
-            this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            // A null predicate means the command can always execute.
-            this.canExecute = canExecute ?? (o => true);
-        }
-
-        public Command(Action execute, Func<bool> canExecute = null)
-        {
-            if (execute is null)
-            {
-                throw new ArgumentNullException(nameof(execute));
-            }
-
-            this.execute = parameter => execute();
-
-            // Variable reassignment
-            canExecute = canExecute ?? (() => true);
-
-            this.canExecute = parameter => canExecute();
-        }
-
-        public event EventHandler CanExecuteChanged;
-
-        public void ForceCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-
-        /// <summary>
-        /// The parameter is cast to T, so it must be a T, or null for a reference-type T.
-        /// </summary>
-        public bool CanExecute(object parameter) => canExecute((T)parameter);
-
-        public void Execute(object parameter) => execute((T)parameter);
+        /// <inheritdoc cref="Command{T}.Command(System.Action,System.Func{bool})"/>
+        public Command(Action execute, Func<bool> canExecute = null) : base(execute, canExecute) { }
     }
 }
