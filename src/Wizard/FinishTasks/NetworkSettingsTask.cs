@@ -324,7 +324,7 @@ namespace ZalroRia.Wizard.FinishTasks
         private bool UpdateRegistryForDhcp(NetworkSettings settings)
         {
             string regPath = $@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{settings.NicGUID}";
-            string regPath2 = $@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{settings.NicGUID}";
+            string interfaceSubKeyPath = $@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\{settings.NicGUID}";
 
             try
             {
@@ -332,7 +332,7 @@ namespace ZalroRia.Wizard.FinishTasks
                 // This DWORD is written through the full hive path, but deleting a value needs an
                 // opened writable key, which is why the same path is also given relative to
                 // LocalMachine.
-                Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath2, true);
+                Microsoft.Win32.RegistryKey? key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(interfaceSubKeyPath, true);
                 if (key is not null && key.GetValue("DisableDhcpOnConnect") is not null)
                 {
                     key.DeleteValue("DisableDhcpOnConnect");
