@@ -71,11 +71,12 @@ namespace ZalroRia.Utils
                     }
                     catch (System.ComponentModel.Win32Exception)
                     {
-                        System.Windows.Application.Current.Dispatcher.Invoke(() => UIManager.MessageBox(
+                        // UIManager.MessageBox shows the box on the UI thread itself.
+                        UIManager.MessageBox(
                             "Administrator access was denied. The application will continue without elevated privileges.",
                             translation.Common.Information,
                             MessageBoxButton.OK,
-                            ZalroRia.Controls.CustomMessageBoxWindow.MessageBoxIcon.Information));
+                            ZalroRia.Controls.CustomMessageBoxWindow.MessageBoxIcon.Information);
                         return;
                     }
 
