@@ -2,6 +2,7 @@ using ZalroRia.Controls;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -110,6 +111,14 @@ namespace ZalroRia.Utils
                         return false;
                     }
 
+                    // CreateFromSignedFile only reads the signer certificate; WinVerifyTrust checks
+                    // that the file still matches its signature.
+                    if (!IsAuthenticodeSignatureValid(filePath))
+                    {
+                        UIManager.MessageBox(string.Concat("Digital signature of ", filePath, " does not match the file."), translation.Common.Error, MessageBoxButton.OK, CustomMessageBoxWindow.MessageBoxIcon.Error);
+                        return false;
+                    }
+
                     return await Task.Run(() =>
                     {
                         // Allow for CRL to expire
@@ -160,15 +169,58 @@ namespace ZalroRia.Utils
             }
         }
 
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, IntPtr pWVTData);
+
+        /// <summary>
+        /// Checks only the file's hash against its Authenticode signature (WTD_HASH_ONLY_FLAG, no
+        /// revocation); the chain is left to the X509Chain policy above. WINTRUST_FILE_INFO and
+        /// WINTRUST_DATA are built by hand, with offsets scaled by IntPtr.Size.
+        /// </summary>
+        internal static bool IsAuthenticodeSignatureValid(string filePath)
+        {
+            int p = IntPtr.Size;
+            int trustDataSize = 10 * p + 8;
+            IntPtr path = Marshal.StringToHGlobalUni(filePath);
+            IntPtr fileInfo = Marshal.AllocHGlobal(4 * p);
+            IntPtr trustData = Marshal.AllocHGlobal(trustDataSize);
+            try
+            {
+                // WINTRUST_FILE_INFO
+                Marshal.WriteInt32(fileInfo, 0, 4 * p);
+                Marshal.WriteIntPtr(fileInfo, p, path);
+                Marshal.WriteIntPtr(fileInfo, 2 * p, IntPtr.Zero);
+                Marshal.WriteIntPtr(fileInfo, 3 * p, IntPtr.Zero);
+                // WINTRUST_DATA
+                for (int i = 0; i < trustDataSize; i++)
+                {
+                    Marshal.WriteByte(trustData, i, 0);
+                }
+                Marshal.WriteInt32(trustData, 0, trustDataSize);
+                Marshal.WriteInt32(trustData, 3 * p, 2); // WTD_UI_NONE
+                Marshal.WriteInt32(trustData, 3 * p + 8, 1); // WTD_CHOICE_FILE
+                Marshal.WriteIntPtr(trustData, 4 * p + 8, fileInfo);
+                Marshal.WriteInt32(trustData, 8 * p + 8, 0x200); // WTD_HASH_ONLY_FLAG
+                // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), trustData) == 0;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(trustData);
+                Marshal.FreeHGlobal(fileInfo);
+                Marshal.FreeHGlobal(path);
+            }
+        }
+
         private static readonly DataModels.Translations translation = Configuration.AppInfo.Translation;
 
-        private static readonly HashSet<string> acceptableThumbprints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> acceptableThumbprints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "b3f3d32d884cb54b35328693d43ca082e45d0761".Replace(" ", "").ToUpperInvariant(),
             "812a2a7e07661f4ec8864f042a744ab9fb32601e".Replace(" ", "").ToUpperInvariant()
         };
 
-        private static readonly HashSet<string> acceptableSubjects = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> acceptableSubjects = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "Northwind",
             "CN=Northwind Systems Ltd, O=Northwind Systems Ltd, L=Sampletown, C=SE",
