@@ -481,8 +481,11 @@ namespace Telvonex.NVR.Componets
                 };
                 // CreateFromSignedFile only extracts the signer certificate and does not check
                 // that the file still matches its signature; WinVerifyTrust does that check. The
-                // && skips the online chain build when the Authenticode check already failed.
-                bool isChainValid = IsAuthenticodeSignatureValid(downloadedAcsInstallerFile) && chainCert.Build(certificate);
+                // && skips the online chain build when the Authenticode check already failed. The
+                // signer must be one of the publishers FileIntegrityChecker accepts.
+                bool isChainValid = FileIntegrityChecker.acceptableThumbprints.Contains(certificate.Thumbprint)
+                    && FileIntegrityChecker.acceptableSubjects.Contains(certificate.Subject)
+                    && IsAuthenticodeSignatureValid(downloadedAcsInstallerFile) && chainCert.Build(certificate);
 
                 if (isChainValid)
                 {

@@ -484,7 +484,12 @@ namespace Telvonex.NVR.Componets.Controls
                             X509VerificationFlags.IgnoreWrongUsage |
                             X509VerificationFlags.IgnoreEndRevocationUnknown;
 
-                        if (chain.Build(cert2))
+                        // The signer must also be an accepted publisher, and the file must still
+                        // match its signature.
+                        if (FileIntegrityChecker.acceptableThumbprints.Contains(cert2.Thumbprint)
+                            && FileIntegrityChecker.acceptableSubjects.Contains(cert2.Subject)
+                            && FileIntegrityChecker.IsAuthenticodeSignatureValid(filePath)
+                            && chain.Build(cert2))
                         {
                             return true;
                         }
