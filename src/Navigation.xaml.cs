@@ -141,13 +141,13 @@ namespace ZalroRia
 
                     // This later assignment overrides the NetworkPage navigation above. A device
                     // with neither power settings nor NIC support lands on NetworkInfo, although
-                    // the storyboards above have already started.
+                    // the storyboards above have already started. Next there acts as on NetworkPage.
                     if (MainWizardWindow.noPowerSetting && MainWizardWindow.noNicSupport)
                     { 
                         this.mainWizardWindow.mainWizardFrame.Source = new Uri("NetworkInfo.xaml", UriKind.Relative);
                     }
                 }
-                else if (page.ToString() == "ZalroRia.NetworkPage")
+                else if (page.ToString() == "ZalroRia.NetworkPage" || page.ToString() == "ZalroRia.NetworkInfo")
                 {
                     if (MainWizardWindow.twoNics)
                     {
